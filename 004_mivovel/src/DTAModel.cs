@@ -1,0 +1,48 @@
+using System;
+using Terminal.Core;
+
+namespace mivovel
+{
+    class DTAModel : IModel
+    {
+        private static String TAG = typeof(DTAModel).Name;
+
+        public DTAModel()
+        {
+        }
+
+        public void CreateBill()
+        {
+            try
+            {
+                DtaDataObject DtaData = new XMLParser().createDataObject();
+                FillDataO fData = new FillDataO();
+                // Status 2 means live file, 1 trial file, anything else including the default 0 a
+                // test file.
+                int dtaStatus = AppSettings.Get<int>(AppSettings.DTA_STATUS, 0);
+                fData.setTestIndekator(dtaStatus);
+                var result = fData.splitDataObject(DtaData);
+
+                // A false result shows no message to the user, only this log line.
+                Log.Info(TAG, "is running : " + result);
+
+                if (result)
+                {
+                    var type = "";
+                    if (dtaStatus ==2)
+                        type = " als Echtdatei";
+                    else if(dtaStatus == 1)
+                        type = " als Erprobungsdatei";
+                    else
+                        type = " als Testdatei";
+
+                    this.callHandler(EventType.ON_MSG, "dta_success", "Die Rechnung wurde" + type + " erfolgreich ersstellt.");
+                }
+            }
+            catch(Exception e)
+            {
+                Log.Error(TAG, e);
+            }
+        }
+    }
+}
