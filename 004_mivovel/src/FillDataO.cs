@@ -5,8 +5,8 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 using System.IO;
 using Terminal.Core;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Terminal.Core.Dta;
@@ -1143,7 +1143,7 @@ namespace mivovel
             tableRow.Cells[2].AddParagraph(gesamtsumme.ToString()+"€");
 
             
-            MigraDoc.Rendering.PdfDocumentRenderer pdfRenderer = new MigraDoc.Rendering.PdfDocumentRenderer(true, PdfSharp.Pdf.PdfFontEmbedding.Default) { Document = document };
+            MigraDocCore.Rendering.PdfDocumentRenderer pdfRenderer = new MigraDocCore.Rendering.PdfDocumentRenderer(true, PdfSharpCore.Pdf.PdfFontEmbedding.Default) { Document = document };
             pdfRenderer.RenderDocument();
 
             // Saved next to the text cover sheet in the insurer's archive folder, which

@@ -1,0 +1,80 @@
+using System;
+using System.Windows.Forms;
+
+namespace mivovel
+{
+    /// <summary>
+    /// Receives the user's actions from the views and the results and errors of the models, starts
+    /// the models and shows what they report in the main window.
+    /// </summary>
+    class Controller : IController
+    {
+        private static String TAG = typeof(Controller).Name;
+
+        internal MainView mainView;
+        internal GdtView gdtView;
+
+        #region views
+        /// <summary>
+        /// The window that Main runs: the GDT log view alone, or the main window.
+        /// </summary>
+        public IView CreateView(bool gdtViewOnly)
+        {
+            IView view;
+            if (gdtViewOnly)
+            {
+                view = gdtView = new GdtView();
+            }
+            else
+            {
+                view = mainView = new MainView();
+            }
+            view.SetController(this);
+            return view;
+        }
+
+        private void ShowMessage(object text)
+        {
+            if (mainView != null)
+            {
+                mainView.ShowMessage(Convert.ToString(text));
+            }
+        }
+        #endregion
+
+        #region handler
+        public void CallHandler(EventType eventTyp, String msg, Object msgObject)
+        {
+            Log.Info(TAG, eventTyp + " : " + msg);
+            switch (eventTyp)
+            {
+                case EventType.ON_MSG:
+                    OnMsg(msg, msgObject);
+                    break;
+                case EventType.ON_ERROR:
+                    ShowMessage(msgObject);
+                    break;
+                case EventType.ON_CLOSE:
+                    // Only the window that Main runs reports to the controller.
+                    Application.Exit();
+                    break;
+            }
+        }
+
+        private void OnMsg(String msg, Object msgObject)
+        {
+            switch (msg)
+            {
+                case MSG.GDT_LIST_START:
+                    // The log view has nothing to report: closing it ends nothing.
+                    gdtView = new GdtView();
+                    gdtView.Show();
+                    break;
+                default:
+                    ShowMessage(msgObject);
+                    break;
+            }
+        }
+        #endregion
+    }
+}

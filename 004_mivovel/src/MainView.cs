@@ -1,0 +1,58 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace mivovel
+{
+    /// <summary>
+    /// The main window: one menu entry per job, each sending its MSG key to the controller, and a
+    /// read-only message area for what the models report.
+    /// </summary>
+    public class MainView : IView
+    {
+        private static String TAG = typeof(MainView).Name;
+
+        internal MenuStrip menu;
+        internal TextBox messageBox;
+
+        #region constructor
+        public MainView()
+        {
+            Text = Application.ProductName;
+            ClientSize = new Size(700, 450);
+
+            messageBox = new TextBox() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
+            menu = new MenuStrip();
+            AddEntry(menu.Items, "GDT Meldungen", MSG.GDT_LIST_START);
+
+            Controls.Add(messageBox);
+            Controls.Add(menu);
+            MainMenuStrip = menu;
+        }
+
+        private ToolStripMenuItem AddEntry(ToolStripItemCollection items, string text, string msg)
+        {
+            ToolStripMenuItem item = new ToolStripMenuItem(text);
+            item.Click += (sender, e) => callHandler(EventType.ON_MSG, msg, null);
+            items.Add(item);
+            return item;
+        }
+        #endregion
+
+        #region messages
+        /// <summary>
+        /// May be called from any thread; the text is appended on the window's own thread.
+        /// </summary>
+        public void ShowMessage(string text)
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action<string>(ShowMessage), text);
+                return;
+            }
+            Log.Info(TAG, text);
+            messageBox.AppendText(text + Environment.NewLine);
+        }
+        #endregion
+    }
+}
