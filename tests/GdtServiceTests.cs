@@ -35,7 +35,6 @@ namespace Terminal.Tests
             AppSettings.Set(AppSettings.GDT_PATH_SERVER, "http://127.0.0.1:" + port + "/gdt/");
             AppSettings.Set(AppSettings.GDT_HASH, "geheim");
             AppSettings.Set(AppSettings.GDT_DEVICE, "praxis");
-            AppSettings.Set(AppSettings.GDT_LICENSE, "LIC");
             new Patient { Epid = "4711", FirstName = "Jörg", LastName = "Müller", Since = new DateTime(2026, 1, 1), End = new DateTime(2026, 12, 31) }.Save();
             File.Delete(GdtService.LOG_FILE);
         }

@@ -88,8 +88,11 @@ namespace GDT_Service
                 }
                 catch (Exception e)
                 {
-                    WriteLog("", "Pipe: " + e.Message);
-                    Thread.Sleep(1000);
+                    if (running)
+                    {
+                        WriteLog("", "Pipe: " + e.Message);
+                        Thread.Sleep(1000);
+                    }
                 }
             }
         }
