@@ -41,7 +41,7 @@ namespace mivovel
 
             private int min = 0;
             private int max = 0;
-            private int type = 0;
+            private int type = T_STRING;
             private string text = "";
 
             public BdtValue(string fieldNumber, string value, string flag)

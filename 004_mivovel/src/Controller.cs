@@ -70,6 +70,11 @@ namespace mivovel
                     gdtView = new GdtView();
                     gdtView.Show();
                     break;
+                case MSG.BDT_CREATE_BDT:
+                    BdtModel bdtModel = new BdtModel();
+                    bdtModel.SetController(this);
+                    bdtModel.CreateBDT();
+                    break;
                 default:
                     ShowMessage(msgObject);
                     break;

@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using mivovel;
+using Terminal.Core;
+using Xunit;
+
+namespace Terminal.Tests
+{
+    public class BdtTests
+    {
+        static List<List<string>> Records(string bdt)
+        {
+            var records = new List<List<string>>();
+            foreach (string line in bdt.TrimStart('\uFEFF').Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (line.Substring(3, 4) == "8000")
+                    records.Add(new List<string>());
+                records.Last().Add(line);
+            }
+            return records;
+        }
+
+        [Fact]
+        public void ExportGoesThroughTheModelIntoTheBdtFileAndItsLog()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "bdt-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            AppSettings.Set(AppSettings.BDT_INPUT_PATH, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "example", "bdt-export.xml"));
+            AppSettings.Set(AppSettings.BDT_OUTPUT_PATH, Path.Combine(dir, "export.bdt"));
+            var controller = new Controller();
+            var main = (MainView)controller.CreateView(false);
+
+            controller.CallHandler(EventType.ON_MSG, MSG.BDT_CREATE_BDT, null);
+
+            Assert.Contains("export.bdt\" gespeichert", main.messageBox.Text);
+            var records = Records(File.ReadAllText(Path.Combine(dir, "export.bdt"), Encoding.Default));
+            Assert.Equal(new[] { "0020", "0022", "0010", "0101", "0190", "6100", "6200", "6100", "6200", "0023", "0021" },
+                records.Select(r => r[0].Substring(7)));
+            foreach (var record in records)
+            {
+                Assert.All(record, line => Assert.Equal(line.Length + 2, int.Parse(line.Substring(0, 3))));
+                Assert.Equal(record.Sum(line => line.Length + 2), int.Parse(record.Single(line => line.Substring(3, 4) == "8100").Substring(7)));
+            }
+            int body = records.Skip(1).Take(records.Count - 3).Sum(r => r.Sum(line => line.Length + 2));
+            Assert.Contains("0179202" + (body + 56).ToString("00000000"), records[9]);
+            string log = File.ReadAllText(Directory.GetFiles(dir, "log_bdt_*.txt").Single());
+            Assert.Contains("++ Nr. 1002 : Schmidt, Anna ++", log);
+            Assert.DoesNotContain("Das Datum \"0020\"", log);
+
+            AppSettings.Set(AppSettings.BDT_INPUT_PATH, Path.Combine(dir, "missing.xml"));
+            controller.CallHandler(EventType.ON_MSG, MSG.BDT_CREATE_BDT, null);
+            Assert.Contains("missing.xml\" konnte nicht gelesen werden.", main.messageBox.Text);
+            main.Dispose();
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void FieldRulesAndValueChecks()
+        {
+            var data = new BdtData();
+            foreach (var property in typeof(BdtData.General).GetProperties())
+                property.SetValue(data.general, "");
+            data.general.kbvNumber = "12A4567";
+            data.general.AestablishmentNo = "123";
+            data.general.practiceTyp = "1";
+            data.general.softwareResponsible = new string('x', 71);
+            data.general.practiceModemNumber = "0309876";
+            var creator = new BdtCreator();
+
+            var practice = Records(creator.createBDT(data))[2];
+            string log = creator.ReadLogData();
+
+            Assert.Contains("0099601", Records(creator.createBDT(data))[1]);
+            Assert.Contains("0090208", practice);
+            Assert.DoesNotContain(practice, line => line.Substring(3, 4) == "0209");
+            Assert.Contains("0160210" + "0309876", practice);
+            Assert.Contains("** 0101 : Der Wert \"12A4567\" ist keine Zahl.", log);
+            Assert.Contains("** 0201 : \"123\" (3)  ist kleiner als 7.", log);
+            Assert.Contains("** 0102 : \"" + new string('x', 71) + "\" (71) ist größer als 70.", log);
+            Assert.DoesNotContain("** 0210", log);
+            Assert.DoesNotContain("** 8000", log);
+        }
+    }
+}
