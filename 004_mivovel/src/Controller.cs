@@ -13,6 +13,7 @@ namespace mivovel
 
         internal MainView mainView;
         internal GdtView gdtView;
+        private DakotaCmd dakotaCmd = new DakotaCmd();
 
         #region views
         /// <summary>
@@ -74,6 +75,36 @@ namespace mivovel
                     BdtModel bdtModel = new BdtModel();
                     bdtModel.SetController(this);
                     bdtModel.CreateBDT();
+                    break;
+                case MSG.DAKOTA_READ_ZERTI_M:
+                    dakotaCmd.CheckZerti();
+                    break;
+                case MSG.DAKOTA_ENCODE:
+                    dakotaCmd.EncodeDTA();
+                    break;
+                case MSG.DAKOTA_INSTALL_M:
+                    dakotaCmd.InstallDakota();
+                    break;
+                case MSG.DAKOTA_MAKE_NEW_ZERTI_M:
+                    dakotaCmd.MakeKeyClear();
+                    break;
+                case MSG.DAKOTA_UPDATE_STAMMDATEN_M:
+                    dakotaCmd.MakeStammdatenUpdate();
+                    break;
+                case MSG.DAKOTA_SET_VERSAND_DIR:
+                    dakotaCmd.SetVersandArt();
+                    break;
+                case MSG.DAKOTA_BACKUP_DATA:
+                    dakotaCmd.SaveKey();
+                    break;
+                case MSG.DAKOTA_START_OPTION_MENU_M:
+                    dakotaCmd.StartSettingScreen();
+                    break;
+                case MSG.DAKOTA_BACKUP_DATA_M:
+                    dakotaCmd.BackUp();
+                    break;
+                case MSG.DAKOTA_RESTORE_M:
+                    dakotaCmd.Restore();
                     break;
                 default:
                     ShowMessage(msgObject);

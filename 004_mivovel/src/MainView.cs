@@ -25,6 +25,18 @@ namespace mivovel
             menu = new MenuStrip();
             AddEntry(menu.Items, "BDT Export", MSG.BDT_CREATE_BDT);
             AddEntry(menu.Items, "GDT Meldungen", MSG.GDT_LIST_START);
+            ToolStripMenuItem dakota = new ToolStripMenuItem("Dakota");
+            AddEntry(dakota.DropDownItems, "Zertifikat prüfen", MSG.DAKOTA_READ_ZERTI_M);
+            AddEntry(dakota.DropDownItems, "DTA verschlüsseln", MSG.DAKOTA_ENCODE);
+            AddEntry(dakota.DropDownItems, "Dakota installieren", MSG.DAKOTA_INSTALL_M);
+            AddEntry(dakota.DropDownItems, "Schlüsselfertig einrichten", MSG.DAKOTA_MAKE_NEW_ZERTI_M);
+            AddEntry(dakota.DropDownItems, "Stammdaten-Update", MSG.DAKOTA_UPDATE_STAMMDATEN_M);
+            AddEntry(dakota.DropDownItems, "Versandart einstellen", MSG.DAKOTA_SET_VERSAND_DIR);
+            AddEntry(dakota.DropDownItems, "Schlüssel sichern", MSG.DAKOTA_BACKUP_DATA);
+            AddEntry(dakota.DropDownItems, "Einstellungen", MSG.DAKOTA_START_OPTION_MENU_M);
+            AddEntry(dakota.DropDownItems, "Datensicherung", MSG.DAKOTA_BACKUP_DATA_M);
+            AddEntry(dakota.DropDownItems, "Datensicherung wiederherstellen", MSG.DAKOTA_RESTORE_M);
+            menu.Items.Add(dakota);
 
             Controls.Add(messageBox);
             Controls.Add(menu);

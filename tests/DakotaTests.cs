@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using mivovel;
+using Xunit;
+
+namespace Terminal.Tests
+{
+    public class DakotaTests
+    {
+        // DakotaCommand's programs: C:\Program Files (x86)\ITSG\dakotale\ and dakota.le\ in the working folder
+        static readonly string DAKOTALE = "/Program Files (x86)/ITSG/dakotale/";
+        static readonly string SETUP_DIR = Path.Combine(Environment.CurrentDirectory, "dakota.le");
+
+        public DakotaTests()
+        {
+            string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dakota-stub.exe");
+            Directory.CreateDirectory(DAKOTALE);
+            Directory.CreateDirectory(SETUP_DIR);
+            File.Copy(stub, DAKOTALE + "dakota30.exe", true);
+            File.Copy(stub, DAKOTALE + "AssistentLE.exe", true);
+            File.Copy(stub, Path.Combine(SETUP_DIR, "setup.exe"), true);
+            File.Delete(DAKOTALE + "dakota-stub.log");
+            File.Delete(Path.Combine(SETUP_DIR, "dakota-stub.log"));
+        }
+
+        static string[] Calls(string folder, int count)
+        {
+            string log = Path.Combine(folder, "dakota-stub.log");
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 20000 && (!File.Exists(log) || File.ReadAllLines(log).Length < count))
+                Thread.Sleep(100);
+            Thread.Sleep(1000);
+            return File.Exists(log) ? File.ReadAllLines(log).OrderBy(l => l).ToArray() : new string[0];
+        }
+
+        [Fact]
+        public void MenuActionsStartTheDakotaProgramsAndChainByExitCode()
+        {
+            var controller = new Controller();
+            controller.CreateView(false);
+            controller.CallHandler(EventType.ON_MSG, MSG.DAKOTA_INSTALL_M, null);
+            Assert.StartsWith("setup.exe /s", Calls(SETUP_DIR, 1).Single());
+            Assert.StartsWith("AssistentLE.exe -restoreU", Calls(DAKOTALE, 1).Single());
+
+            // one command at a time: DakotaCmd keeps only the latest
+            controller.CallHandler(EventType.ON_MSG, MSG.DAKOTA_ENCODE, null);
+            var calls = Calls(DAKOTALE, 3);
+            Assert.Equal(new[] { "AssistentLE.exe -restoreU", "dakota30.exe -s", "dakota30.exe -x" }, calls.Select(c => string.Join(" ", c.Split(' ').Take(2))));
+        }
+
+        [Fact]
+        public void HandlerChainsFollowTheExitCodes()
+        {
+            var cmd = new DakotaCmd();
+            cmd.CallDakotaHandler(4, DakotaCommand.CMD_DAK_END);
+            cmd.CallDakotaHandler(-5, DakotaCommand.CMD_SET_END);
+            cmd.CallDakotaHandler(0, DakotaCommand.CMD_SETUP);
+            cmd.CallDakotaHandler(0, DakotaCommand.CMD_DAK_END);
+            cmd.CallDakotaHandler(200, DakotaCommand.CMD_DAK_END);
+            cmd.CallDakotaHandler(300, DakotaCommand.CMD_DAK_END);
+            cmd.CallDakotaHandler(10, DakotaCommand.CMD_SETUP);
+            cmd.CallDakotaHandler(0, DakotaCommand.CMD_SET_END);
+
+            var calls = Calls(DAKOTALE, 5);
+            Assert.Equal(new[] { "AssistentLE.exe -restoreU", "AssistentLE.exe -start:10", "dakota30.exe -x", "dakota30.exe -x", "dakota30.exe -x" },
+                calls.Select(c => string.Join(" ", c.Split(' ').Take(2))));
+        }
+    }
+}
