@@ -32,7 +32,7 @@ namespace Terminal.Tests
             var watch = Stopwatch.StartNew();
             while (watch.ElapsedMilliseconds < 20000 && (!File.Exists(log) || File.ReadAllLines(log).Length < count))
                 Thread.Sleep(100);
-            Thread.Sleep(1000);
+            Thread.Sleep(300);
             return File.Exists(log) ? File.ReadAllLines(log).OrderBy(l => l).ToArray() : new string[0];
         }
 
@@ -58,10 +58,15 @@ namespace Terminal.Tests
             cmd.CallDakotaHandler(4, DakotaCommand.CMD_DAK_END);
             cmd.CallDakotaHandler(-5, DakotaCommand.CMD_SET_END);
             cmd.CallDakotaHandler(0, DakotaCommand.CMD_SETUP);
+            // one at a time, so that the stand-ins do not write their log together
             cmd.CallDakotaHandler(0, DakotaCommand.CMD_DAK_END);
+            Calls(DAKOTALE, 1);
             cmd.CallDakotaHandler(200, DakotaCommand.CMD_DAK_END);
+            Calls(DAKOTALE, 2);
             cmd.CallDakotaHandler(300, DakotaCommand.CMD_DAK_END);
+            Calls(DAKOTALE, 3);
             cmd.CallDakotaHandler(10, DakotaCommand.CMD_SETUP);
+            Calls(DAKOTALE, 4);
             cmd.CallDakotaHandler(0, DakotaCommand.CMD_SET_END);
 
             var calls = Calls(DAKOTALE, 5);

@@ -71,6 +71,11 @@ namespace mivovel
                     gdtView = new GdtView();
                     gdtView.Show();
                     break;
+                case MSG.DTA_CREATE_BILL:
+                    DTAModel dtaModel = new DTAModel();
+                    dtaModel.SetController(this);
+                    dtaModel.CreateBill();
+                    break;
                 case MSG.BDT_CREATE_BDT:
                     BdtModel bdtModel = new BdtModel();
                     bdtModel.SetController(this);

@@ -410,10 +410,9 @@ namespace mivovel
                 Running running = Running.Get(running_number_name);
                 if (running == null)
                 {
-                    // A new Running entry starts at 0 without incrementing, matching
-                    // GetLaufendeNummer, which returned (0 + 1) % 1000 = 1 for an unknown IK; the
-                    // stored number always equals the number just used.
-                    running = new Running { Institution = running_number_name, CurrentNumber = 0 };
+                    // A new Running entry stores 1, the number GetLaufendeNummer returned for an
+                    // unknown IK, so the stored number always equals the number just used.
+                    running = new Running { Institution = running_number_name, CurrentNumber = 1 };
                 } else
                 {
                     ++running.CurrentNumber;
@@ -558,7 +557,7 @@ namespace mivovel
                         }
 
                         //Uebernehmen der Annahmestelle
-                        if (patient.annahmeStelle != null)
+                        if (patient.annahmeStelle != null && patient.versichertenKasse.Equals(iKVK))
                         {
                             if (dataObject_kk.ik_Annahme == null)
                             {
@@ -1143,7 +1142,7 @@ namespace mivovel
             tableRow.Cells[2].AddParagraph(gesamtsumme.ToString()+"€");
 
             
-            MigraDocCore.Rendering.PdfDocumentRenderer pdfRenderer = new MigraDocCore.Rendering.PdfDocumentRenderer(true, PdfSharpCore.Pdf.PdfFontEmbedding.Default) { Document = document };
+            MigraDocCore.Rendering.PdfDocumentRenderer pdfRenderer = new MigraDocCore.Rendering.PdfDocumentRenderer(true) { Document = document };
             pdfRenderer.RenderDocument();
 
             // Saved next to the text cover sheet in the insurer's archive folder, which
