@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using Terminal.Core;
 
 namespace mivovel
 {
@@ -75,6 +76,11 @@ namespace mivovel
                     DTAModel dtaModel = new DTAModel();
                     dtaModel.SetController(this);
                     dtaModel.CreateBill();
+                    break;
+                case MSG.EGK_GET_DATA:
+                    EGKTerminal egkTerminal = new EGKTerminal();
+                    egkTerminal.SetController(this);
+                    egkTerminal.LoadDataFromTerminal(AppSettings.Get<int>(AppSettings.EGK_PORT_ID));
                     break;
                 case MSG.BDT_CREATE_BDT:
                     BdtModel bdtModel = new BdtModel();

@@ -232,14 +232,18 @@ namespace mivovel
         /// <summary>
         /// Every exception from opening or reading is logged and turned into one error message for
         /// the host. If the port cannot be opened, intTerminal returns null, and the exception that
-        /// follows lands in the same catch.
+        /// follows lands in the same catch. The records are read by this instance, which holds the
+        /// controller.
         /// </summary>
         public void LoadDataFromTerminal(int portId)
         {
             try
             {
-                EGKTerminal term = intTerminal(portId);
-                term.getData(portId);
+                if (intTerminal(portId) == null)
+                {
+                    throw new InvalidOperationException("port " + portId + " does not open");
+                }
+                getData(portId);
                 return;
             }
             catch (Exception ex)
@@ -539,10 +543,11 @@ namespace mivovel
 
                         }
 
-                        // read Gvd
+                        // read Persönliche Vd (EF.PD)
                         dad = 0; sad = 2; lenCmd = 7;
-                        // Gvd goes into res3 and the personal data into res2, in separate buffers.
-                        // Both responses must still be intact when EgkResult is built below.
+                        // The personal data go into res3 and the VD into res2, in separate
+                        // buffers. Both responses must still be intact when EgkResult is built
+                        // below.
                         lenRes3 = 1024;
                         command = new byte[7] { 0x00, 0xB0, 0x81, 0x00, 0x00, 0x00, 0x00 };
                         CT_data(portId, ref dad, ref sad, lenCmd, command, ref lenRes3, res3);
@@ -557,7 +562,7 @@ namespace mivovel
 
 
 
-                        // read Persönliche Vd
+                        // read Vd (EF.VD)
                         dad = 0; sad = 2; lenCmd = 7;
                         lenRes2 = 1024;
                         command = new byte[7] { 0x00, 0xB0, 0x82, 0x00, 0x00, 0x00, 0x00 };
@@ -569,7 +574,7 @@ namespace mivovel
                             Array.Copy(res3, tmp1, lenRes3 - 2);
                             Array.Copy(res2, tmp2, lenRes2 - 2);
                             // EgkResult receives both data parts, each without its status bytes:
-                            // Gvd first, then the personal data.
+                            // the personal data first, then the VD.
                             EgkResult egkDaten = new EgkResult(tmp1, tmp2);
 
                             StringBuilder strRes = new StringBuilder();

@@ -24,6 +24,7 @@ namespace mivovel
             messageBox = new TextBox() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
             menu = new MenuStrip();
             AddEntry(menu.Items, "DTA Rechnung", MSG.DTA_CREATE_BILL);
+            AddEntry(menu.Items, "Karte einlesen", MSG.EGK_GET_DATA);
             AddEntry(menu.Items, "BDT Export", MSG.BDT_CREATE_BDT);
             AddEntry(menu.Items, "GDT Meldungen", MSG.GDT_LIST_START);
             ToolStripMenuItem dakota = new ToolStripMenuItem("Dakota");
