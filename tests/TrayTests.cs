@@ -35,6 +35,16 @@ namespace Terminal.Tests
             }
         }
 
+        static void AssertMenu(ToolStripItemCollection items, bool running)
+        {
+            string status = "GDT Service Status: " + (running ? "Aktiv" : "Gestoppt");
+            WaitFor(() => items[CustomApplicationContext.ITEM_STATUS].Text == status);
+            Assert.Equal(status, items[CustomApplicationContext.ITEM_STATUS].Text);
+            Assert.Equal(!running, items[CustomApplicationContext.ITEM_START].Enabled);
+            Assert.Equal(running, items[CustomApplicationContext.ITEM_STOP].Enabled);
+            Assert.Equal(running, items[CustomApplicationContext.ITEM_RESTART].Enabled);
+        }
+
         [Fact]
         public void MenuFollowsTheServiceStatus()
         {
@@ -45,11 +55,7 @@ namespace Terminal.Tests
 
             var server = new Thread(ServePipe) { IsBackground = true };
             server.Start();
-            WaitFor(() => items[CustomApplicationContext.ITEM_STATUS].Text.EndsWith("Aktiv"));
-            Assert.Equal("GDT Service Status: Aktiv", items[CustomApplicationContext.ITEM_STATUS].Text);
-            Assert.False(items[CustomApplicationContext.ITEM_START].Enabled);
-            Assert.True(items[CustomApplicationContext.ITEM_STOP].Enabled);
-            Assert.True(items[CustomApplicationContext.ITEM_RESTART].Enabled);
+            AssertMenu(items, true);
 
             serving = false;
             using (var client = new NamedPipeClientStream(".", ServiceManager.PIPE_NAME, PipeDirection.In))
@@ -57,11 +63,7 @@ namespace Terminal.Tests
                 client.Connect(1000);
             }
             server.Join();
-            WaitFor(() => items[CustomApplicationContext.ITEM_STATUS].Text.EndsWith("Gestoppt"));
-            Assert.Equal("GDT Service Status: Gestoppt", items[CustomApplicationContext.ITEM_STATUS].Text);
-            Assert.True(items[CustomApplicationContext.ITEM_START].Enabled);
-            Assert.False(items[CustomApplicationContext.ITEM_STOP].Enabled);
-            Assert.False(items[CustomApplicationContext.ITEM_RESTART].Enabled);
+            AssertMenu(items, false);
         }
     }
 }

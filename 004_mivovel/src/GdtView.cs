@@ -23,7 +23,6 @@ namespace mivovel
             ClientSize = new Size(700, 400);
             logBox = new TextBox() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill };
             Controls.Add(logBox);
-            Shown += (sender, e) => ShowLog();
             ShowLog();
         }
         #endregion
