@@ -57,8 +57,8 @@ namespace mivovel
                     ShowMessage(msgObject);
                     break;
                 case EventType.ON_CLOSE:
-                    // Only the window that Main runs reports to the controller.
-                    Application.Exit();
+                    // Only the window that Main runs reports to the controller; its close ends the
+                    // message loop by itself.
                     break;
             }
         }

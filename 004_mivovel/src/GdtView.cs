@@ -24,6 +24,8 @@ namespace mivovel
             logBox = new TextBox() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill };
             Controls.Add(logBox);
             ShowLog();
+            // Scrolling needs the window to exist.
+            Shown += (sender, e) => { logBox.SelectionStart = logBox.Text.Length; logBox.ScrollToCaret(); };
         }
         #endregion
 
@@ -43,8 +45,6 @@ namespace mivovel
                 Log.Error(TAG, e);
             }
             logBox.Text = text;
-            logBox.SelectionStart = logBox.Text.Length;
-            logBox.ScrollToCaret();
         }
         #endregion
     }
