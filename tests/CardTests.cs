@@ -52,7 +52,7 @@ namespace Terminal.Tests
         }
 
         [Fact]
-        public void EgkWithAPostfachAddressThroughTheReader()
+        public void EgkWithAPostfachAddressAndNoStatusVdAfterACardWithOne()
         {
             byte[] pd = Gzip("<PD xmlns='http://ws.gematik.de/fa/vsdm/vsd/v5.1'><Versicherter><Versicherten_ID>Y1</Versicherten_ID><Person><Vorname>Ute</Vorname><Nachname>Post</Nachname>" +
                 "<PostfachAdresse><Postleitzahl>20001</Postleitzahl><Ort>Hamburg</Ort><Postfach>1234</Postfach><Land><Wohnsitzlaendercode>D</Wohnsitzlaendercode></Land></PostfachAdresse></Person></Versicherter></PD>");
@@ -64,12 +64,14 @@ namespace Terminal.Tests
             card.Write(vd, 0, vd.Length);
             string dir = Path.Combine(Path.GetTempPath(), "cards-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cards", "02-egk.egk"), Path.Combine(dir, "01-egk.egk"));
             File.WriteAllBytes(Path.Combine(dir, "postfach.egk"), card.ToArray());
             AppSettings.Set(AppSettings.EGK_PORT_ID, 1);
 
-            string record = Read(dir).Split('\n')[0];
+            string[] records = Read(dir).Split(new[] { "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
 
-            Assert.Equal("BKK, 101, Y1, , , , , Ute,  , Post, , Postfach: 1234, D, 20001, Hamburg, ,  ,  ", record.TrimEnd('\r'));
+            Assert.EndsWith(", 4, 00", records[0]);
+            Assert.Equal("BKK, 101, Y1, , , , , Ute,  , Post, , Postfach: 1234, D, 20001, Hamburg, ,  ,  ", records[1]);
             Directory.Delete(dir, true);
         }
 

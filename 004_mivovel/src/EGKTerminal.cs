@@ -473,6 +473,10 @@ namespace mivovel
                             int length = response[lenRes - 1];
                         }
 
+                        // Each card starts without the previous card's values.
+                        strZusAbr = " ";
+                        strBesAbr = " ";
+
                         // read ZUs
                         dad = 0; sad = 2; lenCmd = 7;
                         lenRes = 1024;
