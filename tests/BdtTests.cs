@@ -14,7 +14,7 @@ namespace Terminal.Tests
         static List<List<string>> Records(string bdt)
         {
             var records = new List<List<string>>();
-            foreach (string line in bdt.TrimStart('\uFEFF').Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string line in bdt.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
                 if (line.Substring(3, 4) == "8000")
                     records.Add(new List<string>());
@@ -36,7 +36,14 @@ namespace Terminal.Tests
             controller.CallHandler(EventType.ON_MSG, MSG.BDT_CREATE_BDT, null);
 
             Assert.Contains("export.bdt\" gespeichert", main.messageBox.Text);
-            var records = Records(File.ReadAllText(Path.Combine(dir, "export.bdt"), Encoding.Default));
+            // Windows-1252 without a byte order mark: one character is one byte, every line ends in CR LF.
+            byte[] bytes = File.ReadAllBytes(Path.Combine(dir, "export.bdt"));
+            string text = Encoding.GetEncoding(1252).GetString(bytes);
+            Assert.NotEqual(0xEF, bytes[0]);
+            Assert.Contains("Müller", text);
+            Assert.EndsWith("\r\n", text);
+            Assert.DoesNotContain("\n", text.Replace("\r\n", ""));
+            var records = Records(text);
             Assert.Equal(new[] { "0020", "0022", "0010", "0101", "0190", "6100", "6200", "6100", "6200", "0023", "0021" },
                 records.Select(r => r[0].Substring(7)));
             foreach (var record in records)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -68,6 +69,12 @@ namespace Terminal.Tests
             Assert.Contains("6228Projekt: Rücken (02.03.2026)", answer);
             Assert.Contains("6228Schmerz : 6", answer);
             Assert.DoesNotContain("Alt", answer);
+            // GDT framing: CR LF line ends, each length field counts its line's bytes, 8100 the file's.
+            Assert.DoesNotContain("\n", answer.Replace("\r\n", ""));
+            string[] lines = answer.Split(new[] { "\r\n" }, StringSplitOptions.None);
+            Assert.Equal("", lines.Last());
+            Assert.All(lines.Take(lines.Length - 1), line => Assert.Equal(line.Length + 2, int.Parse(line.Substring(0, 3))));
+            Assert.Equal("0148100" + answer.Length.ToString("00000"), lines[1]);
             Assert.Contains("4711 | Antwort mit 1 Erhebung(en) geschrieben.", File.ReadAllText(GdtService.LOG_FILE));
         }
 

@@ -144,9 +144,9 @@ namespace GDT_Service
         public GdtSurveyData ParseGdtToSurvey(string gdt)
         {
             // Collapse doubled carriage returns so that lines ending in "\r\r\n" still split on
-            // Environment.NewLine and their values carry no stray "\r".
+            // "\r\n" and their values carry no stray "\r".
             gdt = gdt.Replace("\r\r", "\r");
-            string[] split = gdt.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+            string[] split = gdt.Split(new string[] { "\r\n" }, StringSplitOptions.None);
 
             GdtSurveyData surveyData = new GdtSurveyData();
             foreach (string line in split)
@@ -266,7 +266,7 @@ namespace GDT_Service
             // A value longer than 990 characters makes the count exceed three digits and the line
             // prefix grows accordingly.
             builder.Append((length.ToString() ?? "").PadLeft(3, '0') + field + value);
-            builder.Append(Environment.NewLine);
+            builder.Append("\r\n");
             return length;
 
         }
@@ -340,9 +340,9 @@ namespace GDT_Service
             // 27 covers the two header lines written in front: "01380006310" plus "\r\n" is 13,
             // and "0148100" plus 5 length digits plus "\r\n" is 14.
             length += 27;
-            string endOfGDT = "01380" + "006" + "310" + Environment.NewLine;
+            string endOfGDT = "01380" + "006" + "310" + "\r\n";
             // The total is padded to five digits, so the record length must stay below 100000.
-            string startOfGDT = "014" + "810" + "0" + (length.ToString() ?? "").PadLeft(5, '0') + Environment.NewLine;
+            string startOfGDT = "014" + "810" + "0" + (length.ToString() ?? "").PadLeft(5, '0') + "\r\n";
             // The order is the 13-character line, then the length line, then the body. The 27
             // added above depends on exactly these two lines.
             return endOfGDT + startOfGDT + builderSurveyData.ToString();

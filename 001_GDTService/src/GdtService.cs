@@ -116,8 +116,8 @@ namespace GDT_Service
                 string gdt = File.ReadAllText(inputPath, GDT_ENCODING);
                 File.Delete(inputPath);
 
-                // the parser splits at the line break of this host
-                gdt = gdt.Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
+                // the parser splits at GDT's line break "\r\n"
+                gdt = gdt.Replace("\r\n", "\n").Replace("\n", "\r\n");
 
                 GdtParser parser = new GdtParser();
                 GdtSurveyData surveyData = parser.ParseGdtToSurvey(gdt);

@@ -56,13 +56,13 @@ namespace mivovel
                 // Line layout is a 3-digit length, the 4-digit field number, the value and a line
                 // break. Example: value "0020" under field "8000" gives "0138000" + "0020", length
                 // 13.
-                return (GetCount() + "").PadLeft(3, '0') + mFieldNumber + mValue + Environment.NewLine;
+                return (GetCount() + "").PadLeft(3, '0') + mFieldNumber + mValue + "\r\n";
             }
 
             public int GetCount()
             {
                 // The 9 covers the 3 length digits, 4 field-number digits and 2 line-break
-                // characters; it matches the "\r\n" that Environment.NewLine gives on Windows.
+                // characters; it matches the "\r\n" that ends each line.
                 // Throws on a null value, so it may only be called after CheckNeedField has
                 // passed.
                 return (mValue.Length + 9);
@@ -198,15 +198,15 @@ namespace mivovel
 
 
         /// <summary>
-        /// Encoding.Default is the system ANSI code page on .NET Framework, so umlauts are written
-        /// in that code page and not as UTF-8. Returns false on any failure and writes the error to
-        /// the log.
+        /// Windows-1252 is the German Windows ANSI code page, so umlauts are written as one byte
+        /// each and not as UTF-8, without a byte order mark. Returns false on any failure and
+        /// writes the error to the log.
         /// </summary>
         public bool WriteFile(string text, string outputFilePath)
         {
             try
             {
-                System.IO.File.WriteAllText(outputFilePath, text, Encoding.Default);
+                System.IO.File.WriteAllText(outputFilePath, text, Encoding.GetEncoding(1252));
                 return true;
             }
             catch
@@ -1619,7 +1619,7 @@ namespace mivovel
         /// </summary>
         private string CreateField(string fieldNumber, string value)
         {
-            return ((GetFieldSize(value) + "").PadLeft(3, '0') + fieldNumber + value + Environment.NewLine);
+            return ((GetFieldSize(value) + "").PadLeft(3, '0') + fieldNumber + value + "\r\n");
         }
 
         private int GetFieldSize(string value)
