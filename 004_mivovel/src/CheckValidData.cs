@@ -134,7 +134,7 @@ namespace mivovel
                 WriteError("Der Wert " + name + " fehlt.");
                 return "";
             }
-            return ((decimal)value).ToString("0.00", CultureInfo.InvariantCulture).Replace(".", ",");
+            return CheckAmount((decimal)value);
         }
 
         public bool CheckDiagList(List<DtaDataObject.Verordnungen.Dia> diagnoseList)

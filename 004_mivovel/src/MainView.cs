@@ -45,12 +45,11 @@ namespace mivovel
             MainMenuStrip = menu;
         }
 
-        private ToolStripMenuItem AddEntry(ToolStripItemCollection items, string text, string msg)
+        private void AddEntry(ToolStripItemCollection items, string text, string msg)
         {
             ToolStripMenuItem item = new ToolStripMenuItem(text);
             item.Click += (sender, e) => callHandler(EventType.ON_MSG, msg, null);
             items.Add(item);
-            return item;
         }
         #endregion
 
