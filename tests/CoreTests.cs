@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Terminal.Core;
 using Terminal.Core.Dta;
 using Terminal.Core.Gdt;
@@ -24,6 +25,15 @@ namespace Terminal.Tests
             AppSettings.Set(AppSettings.DTA_STATUS, 1);
             Assert.Equal(1, AppSettings.Get<int>(AppSettings.DTA_STATUS));
             Db.Exec("delete from settings where id = 'DTA_STATUS'");
+        }
+
+        [Fact]
+        public void AFailedStatementLeavesTheDatabaseUsable()
+        {
+            Assert.ThrowsAny<Exception>(() => Db.Find("settings", "id = = 1"));
+            Assert.ThrowsAny<Exception>(() => Db.Save("no_such_table", new Dictionary<string, object> { { "id", 1 } }));
+            AppSettings.Set("TEST_KEY", "after");
+            Assert.Equal("after", AppSettings.Get("TEST_KEY"));
         }
 
         [Fact]

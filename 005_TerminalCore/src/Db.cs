@@ -71,56 +71,62 @@ namespace Terminal.Core
                 // Start a connection
                 connection.Open();
 
-                using (var command = new SQLiteCommand(connection))
+                try
                 {
-                    var query = "select * from " + table;
-                    // Parameters in the where text must carry the "@" prefix, with args keyed
-                    // without it: "id = @id" with {"id": 5}.
-                    if (where != null)
+                    using (var command = new SQLiteCommand(connection))
                     {
-                        query += " where " + where;
-                    }
-
-                    command.CommandText = query;
-
-                    // Add our parameters
-                    if (args != null)
-                    {
-                        foreach (var kvp in args)
+                        var query = "select * from " + table;
+                        // Parameters in the where text must carry the "@" prefix, with args keyed
+                        // without it: "id = @id" with {"id": 5}.
+                        if (where != null)
                         {
-                            // Don't allow sql injection
-                            command.Parameters.Add(new SQLiteParameter("@" + kvp.Key, kvp.Value));
+                            query += " where " + where;
                         }
-                    }
 
-                    var sqlReader = command.ExecuteReader();
+                        command.CommandText = query;
 
-                    while (sqlReader.Read())
-                    {
-                        var row = new Dictionary<string, object>();
-
-                        for (var i = 0; i < sqlReader.FieldCount; i++)
+                        // Add our parameters
+                        if (args != null)
                         {
-                            var obj = sqlReader.GetValue(i);
-                            // DBNull becomes null so callers can test for missing values with a
-                            // plain null check.
-                            if (obj == DBNull.Value)
+                            foreach (var kvp in args)
                             {
-                                obj = null;
+                                // Don't allow sql injection
+                                command.Parameters.Add(new SQLiteParameter("@" + kvp.Key, kvp.Value));
+                            }
+                        }
+
+                        using (var sqlReader = command.ExecuteReader())
+                        {
+                            while (sqlReader.Read())
+                            {
+                                var row = new Dictionary<string, object>();
+
+                                for (var i = 0; i < sqlReader.FieldCount; i++)
+                                {
+                                    var obj = sqlReader.GetValue(i);
+                                    // DBNull becomes null so callers can test for missing values with a
+                                    // plain null check.
+                                    if (obj == DBNull.Value)
+                                    {
+                                        obj = null;
+                                    }
+
+                                    // Add throws on a duplicate key, so result column names must be
+                                    // unique.
+                                    row.Add(sqlReader.GetName(i), obj);
+                                }
+
+                                ret.Add(row);
                             }
 
-                            // Add throws on a duplicate key, so result column names must be
-                            // unique.
-                            row.Add(sqlReader.GetName(i), obj);
+                            sqlReader.Close();
                         }
-
-                        ret.Add(row);
                     }
-
-                    sqlReader.Close();
                 }
-
-                connection.Close();
+                finally
+                {
+                    connection.Close();
+                }
             }
 
             return ret;
@@ -134,13 +140,18 @@ namespace Terminal.Core
                 // Start a connection
                 connection.Open();
 
-                using (var command = new SQLiteCommand(connection))
+                try
                 {
-                    command.CommandText = query;
-                    command.ExecuteNonQuery();
+                    using (var command = new SQLiteCommand(connection))
+                    {
+                        command.CommandText = query;
+                        command.ExecuteNonQuery();
+                    }
                 }
-
-                connection.Close();
+                finally
+                {
+                    connection.Close();
+                }
             }
         }
 
@@ -152,14 +163,19 @@ namespace Terminal.Core
             {
                 connection.Open();
 
-                using (var command = new SQLiteCommand(connection))
+                try
                 {
-                    command.CommandText = "select count(*) from " + table;
-                    // count(*) comes back boxed, and Convert.ToInt64 unboxes it to long.
-                    count = Convert.ToInt64(command.ExecuteScalar());
+                    using (var command = new SQLiteCommand(connection))
+                    {
+                        command.CommandText = "select count(*) from " + table;
+                        // count(*) comes back boxed, and Convert.ToInt64 unboxes it to long.
+                        count = Convert.ToInt64(command.ExecuteScalar());
+                    }
                 }
-
-                connection.Close();
+                finally
+                {
+                    connection.Close();
+                }
             }
 
             return count;
@@ -172,39 +188,44 @@ namespace Terminal.Core
             {
                 connection.Open();
 
-                // Each record runs as its own statement with no transaction around them, so
-                // records before a failing one stay written.
-                foreach (var values in valuesList)
+                try
                 {
-                    using (var command = new SQLiteCommand(connection))
+                    // Each record runs as its own statement with no transaction around them, so
+                    // records before a failing one stay written.
+                    foreach (var values in valuesList)
                     {
-                        var fields = new List<string>();
-                        var args = new List<string>();
-
-                        foreach (var val in values)
+                        using (var command = new SQLiteCommand(connection))
                         {
-                            fields.Add(val.Key);
+                            var fields = new List<string>();
+                            var args = new List<string>();
 
-                            // The key is both column name and parameter name, so keys must be
-                            // valid identifiers.
-                            var arg = "@" + val.Key;
-                            args.Add(arg);
+                            foreach (var val in values)
+                            {
+                                fields.Add(val.Key);
 
-                            command.Parameters.Add(new SQLiteParameter(arg, val.Value));
+                                // The key is both column name and parameter name, so keys must be
+                                // valid identifiers.
+                                var arg = "@" + val.Key;
+                                args.Add(arg);
+
+                                command.Parameters.Add(new SQLiteParameter(arg, val.Value));
+                            }
+
+                            // Key order sets both lists, so {"id": 1, "name": "a"} gives "insert or
+                            // replace into t (id, name) values (@id, @name)". A row with the same key
+                            // is replaced whole, so columns left out take their defaults. An empty
+                            // record gives "()", which SQLite rejects.
+                            command.CommandText = "insert or replace into " + table + " (" + string.Join(", ", fields) + ") values (" +
+                                                      string.Join(", ", args) + ")";
+
+                            command.ExecuteNonQuery();
                         }
-
-                        // Key order sets both lists, so {"id": 1, "name": "a"} gives "insert or
-                        // replace into t (id, name) values (@id, @name)". A row with the same key
-                        // is replaced whole, so columns left out take their defaults. An empty
-                        // record gives "()", which SQLite rejects.
-                        command.CommandText = "insert or replace into " + table + " (" + string.Join(", ", fields) + ") values (" +
-                                                  string.Join(", ", args) + ")";
-
-                        command.ExecuteNonQuery();
                     }
                 }
-
-                connection.Close();
+                finally
+                {
+                    connection.Close();
+                }
             }
         }
 

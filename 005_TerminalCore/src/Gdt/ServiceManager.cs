@@ -56,17 +56,19 @@ namespace Terminal.Core.Gdt
             bool running = false;
             try
             {
-                NamedPipeClientStream pipeStream = new NamedPipeClientStream(".", PIPE_NAME, PipeDirection.In, PipeOptions.Asynchronous);
-                // Waits at most 100 ms. A timeout or a missing pipe throws and is counted below as
-                // not running.
-                await pipeStream.ConnectAsync(100);
-                running = pipeStream.IsConnected;
-                if (running == true)
+                using (NamedPipeClientStream pipeStream = new NamedPipeClientStream(".", PIPE_NAME, PipeDirection.In, PipeOptions.Asynchronous))
                 {
-                    pipeStream.Close();
+                    // Waits at most 100 ms. A timeout or a missing pipe throws and is counted below
+                    // as not running.
+                    await pipeStream.ConnectAsync(100);
+                    running = pipeStream.IsConnected;
+                    if (running == true)
+                    {
+                        pipeStream.Close();
+                    }
+                    Thread.Sleep(100);
+                    pipeStream.Dispose();
                 }
-                Thread.Sleep(100);
-                pipeStream.Dispose();
             }
             catch
             {
