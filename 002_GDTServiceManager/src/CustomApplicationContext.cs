@@ -148,6 +148,8 @@ namespace GDT_Service_Manager
             };
 
             process.Start();
+            // Releases only this handle; the terminal keeps running.
+            process.Dispose();
         }
 
         private void ItemStart_Click(object sender, EventArgs e)
