@@ -29,6 +29,7 @@ namespace Terminal.Tests
             {
                 cnn.Open();
                 new SQLiteCommand("create table gdt_table (epid text, firstname text, lastname text, since text, end text, since_cheat text, end_cheat text);" +
+                    "insert into gdt_table values ('M0', 'Nora', 'Null', '01.02.2020', '31.01.2021', NULL, NULL);" +
                     "insert into gdt_table values ('M1', 'Anna', 'Alt', '01.02.2020', '31.01.2021', '01.01.2020', '31.12.2020');" +
                     "insert into gdt_table values ('M2', 'Bert', 'Berg', '01.03.2020', '28.02.2021', '05.03.2020', '');" +
                     "insert into gdt_table values ('M3', '', 'Clown', '01.03.2020', '28.02.2021', '', '');" +
@@ -40,6 +41,7 @@ namespace Terminal.Tests
             Run("MigratePatients");
             Run("MigrateRunningNumbers");
 
+            Assert.Null(Patient.Get("M0").SinceCheat);
             Assert.Equal(new DateTime(2020, 12, 31), Patient.Get("M1").EndCheat);
             Assert.Equal(new DateTime(2021, 2, 28), Patient.Get("M2").End);
             Assert.Null(Patient.Get("M2").SinceCheat);

@@ -62,23 +62,37 @@ namespace Migrate
 
             // Walks up the parent chain until an explorer process is reached, so the settings
             // found belong to the desktop user even when the tool runs elevated or under another
-            // account.
-            do
+            // account. A chain without explorer ends the tool: at process id 0, or where a parent
+            // has exited or WMI has no result for it.
+            try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                    string.Format("select ParentProcessId from Win32_Process where ProcessId = {0}", proc.Id));
+                do
+                {
+                    if (proc.Id == 0)
+                    {
+                        return;
+                    }
 
-                ManagementObjectCollection coll = searcher.Get();
-                var enumerator = coll.GetEnumerator();
+                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                        string.Format("select ParentProcessId from Win32_Process where ProcessId = {0}", proc.Id));
 
-                // The ProcessId filter matches at most one process, so only the first result is
-                // read.
-                enumerator.MoveNext();
+                    ManagementObjectCollection coll = searcher.Get();
+                    var enumerator = coll.GetEnumerator();
 
-                // WMI returns ParentProcessId as uint, hence the unboxing to uint before the cast
-                // to int.
-                proc = Process.GetProcessById((int)(uint)enumerator.Current["ParentProcessId"]);
-            } while (proc.ProcessName != "explorer");
+                    // The ProcessId filter matches at most one process, so only the first result is
+                    // read.
+                    enumerator.MoveNext();
+
+                    // WMI returns ParentProcessId as uint, hence the unboxing to uint before the cast
+                    // to int.
+                    proc = Process.GetProcessById((int)(uint)enumerator.Current["ParentProcessId"]);
+                } while (proc.ProcessName != "explorer");
+            }
+            catch (Exception e)
+            {
+                Log(e);
+                return;
+            }
 
 
             ManagementObjectSearcher s = new ManagementObjectSearcher(
@@ -282,9 +296,10 @@ namespace Migrate
 
                     while (r.Read())
                     {
-                        string epid = r.GetString(r.GetOrdinal("epid"));
-                        string firstName = r.GetString(r.GetOrdinal("firstname"));
-                        string lastName = r.GetString(r.GetOrdinal("lastname"));
+                        // A NULL column reads as "", so it fails only its own row's checks below.
+                        string epid = Convert.ToString(r["epid"]);
+                        string firstName = Convert.ToString(r["firstname"]);
+                        string lastName = Convert.ToString(r["lastname"]);
 
                         // Rows missing an id or either name are skipped.
                         if (string.IsNullOrEmpty(epid) || string.IsNullOrEmpty(firstName) || string.IsNullOrEmpty(lastName))
@@ -292,8 +307,8 @@ namespace Migrate
                             continue;
                         }
 
-                        var sinceText = r.GetString(r.GetOrdinal("since"));
-                        var endText = r.GetString(r.GetOrdinal("end"));
+                        var sinceText = Convert.ToString(r["since"]);
+                        var endText = Convert.ToString(r["end"]);
 
                         DateTime? since = ParseDate(sinceText);
                         DateTime? end = ParseDate(endText);
@@ -305,8 +320,8 @@ namespace Migrate
                             continue;
                         }
 
-                        var sinceCheatText = r.GetString(r.GetOrdinal("since_cheat"));
-                        var endCheatText = r.GetString(r.GetOrdinal("end_cheat"));
+                        var sinceCheatText = Convert.ToString(r["since_cheat"]);
+                        var endCheatText = Convert.ToString(r["end_cheat"]);
 
                         DateTime? sinceCheat = ParseDate(sinceCheatText);
                         DateTime? endCheat = ParseDate(endCheatText);
