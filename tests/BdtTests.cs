@@ -28,7 +28,8 @@ namespace Terminal.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "bdt-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            AppSettings.Set(AppSettings.BDT_INPUT_PATH, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "example", "bdt-export.xml"));
+            string example = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "example", "bdt-export.xml");
+            AppSettings.Set(AppSettings.BDT_INPUT_PATH, example);
             AppSettings.Set(AppSettings.BDT_OUTPUT_PATH, Path.Combine(dir, "export.bdt"));
             var controller = new Controller();
             var main = (MainView)controller.CreateView(false);
@@ -56,6 +57,21 @@ namespace Terminal.Tests
             string log = File.ReadAllText(Directory.GetFiles(dir, "log_bdt_*.txt").Single());
             Assert.Contains("++ Nr. 1002 : Schmidt, Anna ++", log);
             Assert.DoesNotContain("Das Datum \"0020\"", log);
+
+            // a patient's own categories and control dates, an attest of two lines, an ik too short for 4111
+            string own = Path.Combine(dir, "own.xml");
+            File.WriteAllText(own, File.ReadAllText(example).Replace("<ik>109519005</ik>", "<ik>1</ik>")
+                .Replace("</allergies_list>", "</allergies_list><control_date_list><control_date>01042026</control_date><control_date>01072026</control_date></control_date_list>" +
+                    "<free_categorys><free_category><name>Hobby</name><text_list><text>Segeln</text></text_list></free_category></free_categorys>")
+                .Replace("</therapy_list>", "</therapy_list><certificate_two_list><certificate_two><certificate_name>AU</certificate_name><certificate_info_list>" +
+                    "<certificate_info>bis 06.03.</certificate_info><certificate_info>Erstbescheinigung</certificate_info></certificate_info_list></certificate_two></certificate_two_list>"));
+            AppSettings.Set(AppSettings.BDT_INPUT_PATH, own);
+            controller.CallHandler(EventType.ON_MSG, MSG.BDT_CREATE_BDT, null);
+            records = Records(File.ReadAllText(Path.Combine(dir, "export.bdt"), Encoding.GetEncoding(1252)));
+            Assert.Contains("0094111", records[3]);
+            Assert.Equal(new[] { "367201042026", "367201072026", "3700Hobby", "3701Segeln" },
+                records[5].Select(line => line.Substring(3)).Where(field => field.StartsWith("367") || field.StartsWith("370")));
+            Assert.Equal(new[] { "6307bis 06.03.", "6307Erstbescheinigung" }, records[6].Select(line => line.Substring(3)).Where(field => field.StartsWith("6307")));
 
             AppSettings.Set(AppSettings.BDT_INPUT_PATH, Path.Combine(dir, "missing.xml"));
             controller.CallHandler(EventType.ON_MSG, MSG.BDT_CREATE_BDT, null);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using mivovel;
+using Terminal.Core;
 using Xunit;
 
 namespace Terminal.Tests
@@ -41,33 +42,46 @@ namespace Terminal.Tests
         {
             var controller = new Controller();
             controller.CreateView(false);
+            AppSettings.Set(AppSettings.DAKOTA_RESTORE_DIR, "/tmp/Sicherung_dakotale_IK261234567.dle");
             controller.CallHandler(EventType.ON_MSG, MSG.DAKOTA_INSTALL_M, null);
             Assert.StartsWith("setup.exe /s", Calls(SETUP_DIR, 1).Single());
-            Assert.StartsWith("AssistentLE.exe -restoreU", Calls(DAKOTALE, 1).Single());
+            Assert.Equal("AssistentLE.exe -restoreU /tmp/Sicherung_dakotale_IK261234567.dle", Calls(DAKOTALE, 1).Single());
 
-            // one command at a time: DakotaCmd keeps only the latest
             controller.CallHandler(EventType.ON_MSG, MSG.DAKOTA_ENCODE, null);
-            var calls = Calls(DAKOTALE, 3);
-            Assert.Equal(new[] { "AssistentLE.exe -restoreU", "dakota30.exe -s", "dakota30.exe -x" }, calls.Select(c => string.Join(" ", c.Split(' ').Take(2))));
+            Calls(DAKOTALE, 3);
+            controller.CallHandler(EventType.ON_MSG, MSG.DAKOTA_BACKUP_DATA_M, null);
+            var calls = Calls(DAKOTALE, 4);
+            Assert.Equal(new[] { "AssistentLE.exe -backup", "AssistentLE.exe -restoreU", "dakota30.exe -s", "dakota30.exe -x" }, calls.Select(c => string.Join(" ", c.Split(' ').Take(2))));
+        }
+
+        [Fact]
+        public void AnotherCommandFinishingLeavesTheRunningOneItsChain()
+        {
+            var cmd = new DakotaCmd();
+            cmd.EncodeDTA();
+            // a command that cannot start reports while dakota30 -s still runs
+            new DakotaCommand(cmd).StartCommand("/no/such/tool.exe", "", DakotaCommand.CMD_RESTORE_DATA);
+
+            Assert.Equal(new[] { "dakota30.exe -s", "dakota30.exe -x" }, Calls(DAKOTALE, 2));
         }
 
         [Fact]
         public void HandlerChainsFollowTheExitCodes()
         {
             var cmd = new DakotaCmd();
-            cmd.CallDakotaHandler(4, DakotaCommand.CMD_DAK_END);
-            cmd.CallDakotaHandler(-5, DakotaCommand.CMD_SET_END);
-            cmd.CallDakotaHandler(0, DakotaCommand.CMD_SETUP);
+            cmd.CallDakotaHandler(4, DakotaCommand.CMD_DAK_END, null);
+            cmd.CallDakotaHandler(-5, DakotaCommand.CMD_SET_END, null);
+            cmd.CallDakotaHandler(0, DakotaCommand.CMD_SETUP, null);
             // one at a time, so that the stand-ins do not write their log together
-            cmd.CallDakotaHandler(0, DakotaCommand.CMD_DAK_END);
+            cmd.CallDakotaHandler(0, DakotaCommand.CMD_DAK_END, null);
             Calls(DAKOTALE, 1);
-            cmd.CallDakotaHandler(200, DakotaCommand.CMD_DAK_END);
+            cmd.CallDakotaHandler(200, DakotaCommand.CMD_DAK_END, null);
             Calls(DAKOTALE, 2);
-            cmd.CallDakotaHandler(300, DakotaCommand.CMD_DAK_END);
+            cmd.CallDakotaHandler(300, DakotaCommand.CMD_DAK_END, null);
             Calls(DAKOTALE, 3);
-            cmd.CallDakotaHandler(10, DakotaCommand.CMD_SETUP);
+            cmd.CallDakotaHandler(10, DakotaCommand.CMD_SETUP, null);
             Calls(DAKOTALE, 4);
-            cmd.CallDakotaHandler(0, DakotaCommand.CMD_SET_END);
+            cmd.CallDakotaHandler(0, DakotaCommand.CMD_SET_END, null);
 
             var calls = Calls(DAKOTALE, 5);
             Assert.Equal(new[] { "AssistentLE.exe -restoreU", "AssistentLE.exe -start:10", "dakota30.exe -x", "dakota30.exe -x", "dakota30.exe -x" },

@@ -64,6 +64,9 @@ namespace Terminal.Tests
             Assert.True(File.Exists(Path.Combine(dir, "Versand", "109910002", "ESOL0001.AUF")));
             Assert.True(File.Exists(Path.Combine(dir, "104212505", "ESOL0001_Begleitzettel_Urbeleg.pdf")));
             Assert.Contains("Rechnungsnummer der Gesamtrechnung: 00001", File.ReadAllText(Path.Combine(dir, "101575519", "ESOL0001_Begleitzettel_Urbeleg.txt")));
+            // the order file counts the payload's bytes, umlauts included
+            string size = new FileInfo(Path.Combine(dir, "101575519", "ESOL0001")).Length.ToString("000000000000");
+            Assert.Contains(size + size + "I8", File.ReadAllText(Path.Combine(dir, "101575519", "ESOL0001.AUF")));
 
             controller.CallHandler(EventType.ON_MSG, MSG.DTA_CREATE_BILL, null);
             Assert.Equal(2, Running.Get("101575519").CurrentNumber);

@@ -52,7 +52,7 @@ namespace mivovel
             {
                 return null;
             }
-            byte[] ciperTextByte = ParseStrToByte(cipherText);
+            byte[] ciperTextByte;
             if (key == null || key.Length == 0)
             {
                 return null;
@@ -70,7 +70,7 @@ namespace mivovel
 
             try
             {
-                
+                ciperTextByte = Convert.FromBase64String(cipherText);
 
                 ICryptoTransform decryptor = aes.CreateDecryptor(aes.Key, aes.IV);
                 using (MemoryStream ms = new MemoryStream(ciperTextByte))
@@ -156,9 +156,10 @@ namespace mivovel
             return Encoding.UTF8.GetBytes(str);
         }
 
+        // The cipher text is Base64 text, so any byte survives the way through a string.
         private string ParseByteToStr(byte[] byteArray)
         {
-            return Encoding.UTF8.GetString(byteArray);
+            return Convert.ToBase64String(byteArray);
         }
     }
 

@@ -62,10 +62,9 @@ namespace mivovel
             public int GetCount()
             {
                 // The 9 covers the 3 length digits, 4 field-number digits and 2 line-break
-                // characters; it matches the "\r\n" that ends each line.
-                // Throws on a null value, so it may only be called after CheckNeedField has
-                // passed.
-                return (mValue.Length + 9);
+                // characters; it matches the "\r\n" that ends each line. A null value, which an M
+                // field still writes, counts as empty.
+                return ((mValue ?? "").Length + 9);
             }
 
             /// <summary>
@@ -232,7 +231,7 @@ namespace mivovel
             }
             catch (Exception ex)
             {
-                Log.Error("TAG", "ERROR - can not write a log file", ex);
+                Log.Error(TAG, "ERROR - can not write a log file", ex);
             }
         }
 
@@ -508,33 +507,32 @@ namespace mivovel
             string type = abrechnung.type;
 
             String logText = "";
-            // type.Equals throws on a null type before the null check further down is reached;
-            // this throw is not caught here.
-            if (type.Equals("0101"))
+            // Compared from the constant side, so a null type reaches the null check further down.
+            if ("0101".Equals(type))
             {
                 logText = type + " - Ärztliche Behandlung";
             }
-            else if (type.Equals("0102"))
+            else if ("0102".Equals(type))
             {
                 logText = type + " - Überweisungsfall";
             }
-            else if (type.Equals("0103"))
+            else if ("0103".Equals(type))
             {
                 logText = type + " - Belegärztliche Behandlung";
             }
-            else if (type.Equals("0104"))
+            else if ("0104".Equals(type))
             {
                 logText = type + " - Notfalldienst/Vertretung/Notfall";
             }
-            else if (type.Equals("0190"))
+            else if ("0190".Equals(type))
             {
                 logText = type + " - Privatabrechnung";
             }
-            else if (type.Equals("0191"))
+            else if ("0191".Equals(type))
             {
                 logText = type + " - BG-Abrechnung";
             }
-            else if (type.Equals("0199"))
+            else if ("0199".Equals(type))
             {
                 logText = type + " - Unstrukturierte Fälle";
             }
@@ -695,9 +693,9 @@ namespace mivovel
                   .SetVal(8, 8, T_DATE, "Letzter Einlesetag der VK / TTMMJJJJ"));
                 bdtValueList.Add(new BdtValue("4110", billing.lastDayValidity, m_BDT) // letzter gültiger Tag
                   .SetVal(4, 4, T_NUM, "Bis-Datum der Gültigkeit / MMJJ"));
-                // personal.ik must be at least 2 characters long and not null, or Substring throws
-                // and the outer catch in createBDT drops the whole file.
-                bdtValueList.Add(new BdtValue("4111", personal.ik.Substring(2), M_BDT) // IKNR als Match
+                // A null ik or one shorter than 2 characters gives an empty field, which the check
+                // log reports.
+                bdtValueList.Add(new BdtValue("4111", personal.ik == null || personal.ik.Length < 2 ? "" : personal.ik.Substring(2), M_BDT) // IKNR als Match
                   .SetVal(7, 7, T_NUM, "Krankenkassennummer (IK) (3. - 9. Stelle)"));
                 bdtValueList.Add(new BdtValue("4112", personal.insuredStatus, m_BDT) // Versichertenstatus
                   .SetVal(4, 4, T_NUM, "Versichertenstatus"));

@@ -213,16 +213,13 @@ namespace mivovel
                     {
                         patient.medicalRecord.longtermTherapyList.Add(ParseString(longtermTherapyNode));
                     }
-                    // This selects the list element itself rather than its children. Each match
-                    // contributes at most one entry, from the first control_date child.
-                    foreach (XmlNode controlDateNode in medicalRecordNode.SelectNodes("control_date_list"))
+                    foreach (XmlNode controlDateNode in medicalRecordNode.SelectNodes("control_date_list/control_date"))
                     {
-                        patient.medicalRecord.controlDateList.Add(ParseString(controlDateNode, "control_date"));
+                        patient.medicalRecord.controlDateList.Add(ParseString(controlDateNode));
                     }
 
-                    // The categories read here come from generalNode, not from the patient node,
-                    // so every patient receives the same set of categories as the general section.
-                    foreach (XmlNode freeCat in generalNode.SelectNodes("free_categorys/free_category"))
+                    // The patient's own categories, from its medical record.
+                    foreach (XmlNode freeCat in medicalRecordNode.SelectNodes("free_categorys/free_category"))
                     {
                         BdtData.MedicalRecord.FreeCat category = new BdtData.MedicalRecord.FreeCat();
                         category.name = ParseString(freeCat, "name");
@@ -318,9 +315,7 @@ namespace mivovel
                         {
                             BdtData.TreatmentData.CertificateTwo certificateTwo = new BdtData.TreatmentData.CertificateTwo();
                             certificateTwo.certificateName = ParseString(certificateTwoNode, "certificate_name");
-                            // This matches certificate_info_list elements directly, so each list
-                            // element adds one string: its whole inner text run together.
-                            foreach (XmlNode certificateInfoNode in certificateTwoNode.SelectNodes("certificate_info_list"))
+                            foreach (XmlNode certificateInfoNode in certificateTwoNode.SelectNodes("certificate_info_list/certificate_info"))
                             {
                                 certificateTwo.certificateInfoList.Add(ParseString(certificateInfoNode));
                             }

@@ -42,6 +42,7 @@ namespace mivovel
             catch(Exception e)
             {
                 Log.Error(TAG, e);
+                this.callHandler(EventType.ON_ERROR, MSG.DTA, "Die Rechnung konnte nicht erstellt werden.");
             }
         }
     }

@@ -3,13 +3,14 @@ using System.Diagnostics;
 using System.Text;
 using System.Threading;
 using System.Collections.Generic;
+using Terminal.Core;
 
 
 namespace mivovel
 {
     /// <summary>
     /// Callback for a finished external process: eventId is its exit code (42 if it could not be
-    /// started), commandId the CMD_ value passed to StartCommand.
+    /// started), commandId the CMD_ value passed to StartCommand, command the one that finished.
     /// </summary>
     interface IDakotaCommand
     {
@@ -17,12 +18,13 @@ namespace mivovel
         /// Runs on the worker thread that waited for the process, not on the UI thread, so any form
         /// access from an implementation needs marshalling.
         /// </summary>
-        void CallDakotaHandler(int eventId, int commandId);
+        void CallDakotaHandler(int eventId, int commandId, DakotaCommand command);
     }
 
     /// <summary>
     /// Starts the external tools and chains follow-up calls from their exit codes. Only the latest
-    /// command is kept in cmdOne, so starting a new one while another runs replaces it.
+    /// command is kept in cmdOne; a finished command dismisses only itself, so one started while
+    /// another runs keeps its result and its chain.
     /// </summary>
     class DakotaCmd : IDakotaCommand
     {
@@ -99,14 +101,16 @@ namespace mivovel
         public void BackUp()
         {
             cmdOne = new DakotaCommand(this);
-            cmdOne.StartCommand(DakotaCommand.ASSISTENT_LE, "–backup", DakotaCommand.CMD_RESTORE_DATA);
+            cmdOne.StartCommand(DakotaCommand.ASSISTENT_LE, "-backup", DakotaCommand.CMD_RESTORE_DATA);
         }
 
         public void Restore()
         {
             Log.Info(TAG, "Restore Dakota");
             cmdOne = new DakotaCommand(this);
-            cmdOne.StartCommand(DakotaCommand.ASSISTENT_LE, @"-restoreU D:\DAKOTA\ProgramData\ITSG\dakota_le\Sicherung_dakotale_IK123456789_2014_12_03_092504.dle", DakotaCommand.CMD_RESTORE_DATA);
+            // The backup to restore is this installation's setting; the file below is only its default.
+            string backup = AppSettings.Get(AppSettings.DAKOTA_RESTORE_DIR, @"D:\DAKOTA\ProgramData\ITSG\dakota_le\Sicherung_dakotale_IK123456789_2014_12_03_092504.dle");
+            cmdOne.StartCommand(DakotaCommand.ASSISTENT_LE, "-restoreU \"" + backup + "\"", DakotaCommand.CMD_RESTORE_DATA);
 
         }
 
@@ -115,7 +119,7 @@ namespace mivovel
         /// 1 or 200, or with CMD_RUN_DAKOTA on 300; CMD_SETUP code 10 leads to AssistentLE
         /// "-start:10"; CMD_SET_END code 0 leads to Restore().
         /// </summary>
-        public void CallDakotaHandler(int eventId, int commandId)
+        public void CallDakotaHandler(int eventId, int commandId, DakotaCommand command)
         {
             Log.Info(TAG, "responseId: " + eventId.ToString());
             // Other exit codes after CMD_DAK_END end the chain without a log entry.
@@ -125,13 +129,13 @@ namespace mivovel
                 {
                     // The finished command's handler is cleared before the next command is
                     // created, so its worker cannot report again through this object.
-                    dimiss(cmdOne);
+                    dimiss(command);
                     cmdOne = new DakotaCommand(this);
                     cmdOne.StartCommand(DakotaCommand.DAKOTA_30, "-x", DakotaCommand.CMD_ASS_END);
                 }
                 else
                 {
-                    dimiss(cmdOne);
+                    dimiss(command);
 
                     if (eventId == 200)
                     {
@@ -150,12 +154,12 @@ namespace mivovel
             {
                 if (eventId == 0 || eventId == 1)
                 {
-                    dimiss(cmdOne);
+                    dimiss(command);
                     Log.Info(TAG, "encodeDTA OK responseCode: " + eventId);
                 }
                 else
                 {
-                    dimiss(cmdOne);
+                    dimiss(command);
                     Log.Error(TAG, "encodeDTA Error responseCode: " + eventId);
                 }
             }
@@ -165,13 +169,13 @@ namespace mivovel
                 // 42, are failures.
                 if (eventId == 0)
                 {
-                    dimiss(cmdOne);
+                    dimiss(command);
                     Log.Info(TAG, "InstallDakota OK responseCode: " + eventId);
                     Restore();
                 }
                 else
                 {
-                    dimiss(cmdOne);
+                    dimiss(command);
                     Log.Error(TAG, "InstallDakota Error responseCode: " + eventId);
                 }
             }
@@ -181,13 +185,13 @@ namespace mivovel
                 // the assistant is started to set it up.
                 if (eventId == 10)
                 {
-                    dimiss(cmdOne);
+                    dimiss(command);
                     cmdOne = new DakotaCommand(this);
                     cmdOne.StartCommand(DakotaCommand.ASSISTENT_LE, "-start:10", DakotaCommand.CMD_DECODE_DTA);
                 }
                 else
                 {
-                    dimiss(cmdOne);
+                    dimiss(command);
                     Log.Error(TAG, "makeKeyClear Error responseCode: " + eventId);
                 }
             }
@@ -197,33 +201,33 @@ namespace mivovel
                 // line above.
                 if (eventId == 0 || eventId == 1)
                 {
-                    dimiss(cmdOne);
+                    dimiss(command);
                 }
                 else
                 {
-                    dimiss(cmdOne);
+                    dimiss(command);
                 }
             }
             else if (commandId == DakotaCommand.CMD_RUN_DAKOTA)
             {
                 if (eventId == 0 || eventId == 1)
                 {
-                    dimiss(cmdOne);
+                    dimiss(command);
                     Log.Verbose(TAG, "MakeStammdatenUpdate OK responseCode: " + eventId);
                 }
                 else
                 {
                     Log.Error(TAG, "MakeStammdatenUpdate Error responseCode: " + eventId);
-                    dimiss(cmdOne);
+                    dimiss(command);
                 }
             }
             else if (commandId == DakotaCommand.CMD_RESTORE_DATA)
             {
-                dimiss(cmdOne);
+                dimiss(command);
             }
             else if (commandId == DakotaCommand.CMD_ENCODE_DTA)
             {
-                dimiss(cmdOne);
+                dimiss(command);
             }
         }
 
@@ -293,7 +297,7 @@ namespace mivovel
 
         public void CallHandler(int eventId)
         {
-            handler.CallDakotaHandler(eventId, commandId);
+            handler.CallDakotaHandler(eventId, commandId, this);
         }
 
         /// <summary>
@@ -635,17 +639,19 @@ namespace mivovel
 
             try
             {
-                Process p = new Process();
-                p.StartInfo.FileName = fileName;
-                p.StartInfo.Arguments = arguments;
-                p.Start();
-                // Blocks this thread without a timeout until the tool exits; a tool that never
-                // exits keeps the thread alive.
-                p.WaitForExit();
-                int responseCode = p.ExitCode;
-                if (dakotaCommand != null)
+                using (Process p = new Process())
                 {
-                    dakotaCommand.CallHandler(responseCode);
+                    p.StartInfo.FileName = fileName;
+                    p.StartInfo.Arguments = arguments;
+                    p.Start();
+                    // Blocks this thread without a timeout until the tool exits; a tool that never
+                    // exits keeps the thread alive.
+                    p.WaitForExit();
+                    int responseCode = p.ExitCode;
+                    if (dakotaCommand != null)
+                    {
+                        dakotaCommand.CallHandler(responseCode);
+                    }
                 }
             }
             catch (System.Exception ex)

@@ -256,17 +256,17 @@ namespace mivovel
 
         /// <summary>
         /// Returns a new instance only when CT_init on portId returns 0, and null otherwise. The
-        /// port stays open for the caller. Creating the instance runs the constructor again, so it
-        /// may also scan ports.
+        /// port stays open for the caller. The instance is created first, because its constructor
+        /// may scan ports, and that scan opens and closes each port.
         /// </summary>
         public static EGKTerminal intTerminal(int portId)
         {
             try
             {
-
+                EGKTerminal terminal = new EGKTerminal();
                 if (CT_init(portId, portId) == 0)
                 {
-                    return new EGKTerminal();
+                    return terminal;
                 }
             }
             catch (Exception ex)
@@ -283,8 +283,8 @@ namespace mivovel
         /// <summary>
         /// Runs up to 200 rounds. Each round asks the terminal for a card, reads it, and ends the
         /// action. A round ends the loop on "no more cards", on the login error, or when the
-        /// personal data read fails. Exceptions are only logged here; the host gets no message from
-        /// this method.
+        /// personal data read fails. An exception closes the port and goes on to the caller, which
+        /// reports it to the host.
         /// </summary>
         public void getData(int portId)
         {
@@ -661,7 +661,8 @@ namespace mivovel
             catch (Exception ex)
             {
                 Log.Error(TAG, ex);
-
+                StopTerminal(portId);
+                throw;
             }
         }
 

@@ -18,11 +18,18 @@ namespace mivovel
         }
 
         public void WriteSecFile(String fileString, String filePath, String key, String iv) {
-            WriteFile(fileString, filePath);
+            AESCrypt aes = new AESCrypt();
+            aes.SetKeys(key, iv);
+            WriteFile(aes.Encrypt(fileString), filePath);
+            aes.clearData();
         }
 
         public String ReadSecFile(String filePath, String key, String iv) {
-            return ReadFile(filePath);
+            AESCrypt aes = new AESCrypt();
+            aes.SetKeys(key, iv);
+            String plainText = aes.Decrypt(ReadFile(filePath));
+            aes.clearData();
+            return plainText;
         }
     }
 }

@@ -473,9 +473,11 @@ namespace mivovel
 
                 // Rechnung
                 Log.Verbose(TAG, "PATH:  " + path);
-                System.IO.File.WriteAllText(path, auftrag);
+                // ISO 8859-1, the character set UNOC that UNB names: one byte per character, as the
+                // order file's byte count takes it.
+                System.IO.File.WriteAllText(path, auftrag, Encoding.GetEncoding("ISO-8859-1"));
 
-                System.IO.File.WriteAllText(savePathArchive, auftrag);
+                System.IO.File.WriteAllText(savePathArchive, auftrag, Encoding.GetEncoding("ISO-8859-1"));
 
                 // URbelege erstellen
                 CreateUrbelege(data, auftragsDateiName, laufendeNummer, nameVersicherung, gesamtSumme);
@@ -880,9 +882,7 @@ namespace mivovel
         {
             DateTime now = System.DateTime.Now;
 
-            // "hh" is the 12-hour clock, so a morning and an evening run in the same minute give
-            // the same file name and the later one overwrites the earlier.
-            string logTime = now.ToString("dd-MM-yyyy") + "_" + now.ToString("hhmm");
+            string logTime = now.ToString("dd-MM-yyyy") + "_" + now.ToString("HHmm");
             string fileName = "Log_DTA_" + logTime + ".txt";
             string path = AppSettings.Get(AppSettings.DTA_SAVE_DIR, string.Empty) + "\\" + fileName;
             Log.Verbose(TAG, "PATH:  " + path);
@@ -938,8 +938,7 @@ namespace mivovel
                 sb.Append("Versichertennummer:              " + pa.versichertenNummer + Environment.NewLine);
                 sb.Append("Versichertenstatus:              " + pa.versichertenStatus + Environment.NewLine);
                 sb.Append(Environment.NewLine);
-                // Both lines print startDate.
-                sb.Append("Tag der Verordnung der Leistung: " + ParseBelegDate(pa.startDate) + Environment.NewLine);
+                sb.Append("Tag der Verordnung der Leistung: " + ParseBelegDate(pa.createdDate) + Environment.NewLine);
                 sb.Append("Beginn der Verordnung:           " + ParseBelegDate(pa.startDate) + Environment.NewLine);
                 sb.Append("Ende der Verordnung:             " + ParseBelegDate(pa.endDate) + Environment.NewLine);
                 sb.Append(Environment.NewLine);
