@@ -87,7 +87,7 @@ namespace Terminal.Tests
             foreach (var property in typeof(BdtData.General).GetProperties())
                 property.SetValue(data.general, "");
             data.general.kbvNumber = "12A4567";
-            data.general.AestablishmentNo = "123";
+            data.general.establishmentNo = "123";
             data.general.practiceTyp = "1";
             data.general.softwareResponsible = new string('x', 71);
             data.general.practiceModemNumber = "0309876";

@@ -97,11 +97,11 @@ namespace Terminal.Tests
         [Fact]
         public void PriceIndicatorComesFromTheActionTheSettingOrTheDefault()
         {
-            var positions = new XMLParser().createDataObject().verordungList.SelectMany(v => v.leistungenList).SelectMany(l => l.positionenList);
+            var positions = new XMLParser().createDataObject().verordnungList.SelectMany(v => v.leistungenList).SelectMany(l => l.positionenList);
             Assert.Equal(new[] { "04100", "04100", "05100", "04100" }, positions.Select(p => p.tarifkennzeichen));
 
             AppSettings.Set(AppSettings.DTA_PRICE_INDICATOR, "06200");
-            positions = new XMLParser().createDataObject().verordungList.SelectMany(v => v.leistungenList).SelectMany(l => l.positionenList);
+            positions = new XMLParser().createDataObject().verordnungList.SelectMany(v => v.leistungenList).SelectMany(l => l.positionenList);
             Assert.Equal(new[] { "06200", "06200", "05100", "06200" }, positions.Select(p => p.tarifkennzeichen));
         }
     }

@@ -52,7 +52,7 @@ namespace mivovel
             {
                 return null;
             }
-            byte[] ciperTextByte;
+            byte[] cipherTextBytes;
             if (key == null || key.Length == 0)
             {
                 return null;
@@ -70,10 +70,10 @@ namespace mivovel
 
             try
             {
-                ciperTextByte = Convert.FromBase64String(cipherText);
+                cipherTextBytes = Convert.FromBase64String(cipherText);
 
                 ICryptoTransform decryptor = aes.CreateDecryptor(aes.Key, aes.IV);
-                using (MemoryStream ms = new MemoryStream(ciperTextByte))
+                using (MemoryStream ms = new MemoryStream(cipherTextBytes))
                 {
                     using (CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
                     {
@@ -110,7 +110,6 @@ namespace mivovel
                 return "3";
             }
 
-            string output = "1";
             aes.Key = key;
             aes.IV = iv;
 
@@ -138,7 +137,7 @@ namespace mivovel
             }
             catch (Exception)
             {
-                return output;
+                return "1";
             }
         }
 

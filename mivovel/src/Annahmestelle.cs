@@ -66,13 +66,13 @@ namespace mivovel
             {
                 // Empty parts are dropped so a missing zip or city leaves no stray space, e.g.
                 // only "Berlin" stays "Berlin".
-                var list1 = new List<string> { this.Zip, this.City };
-                var zipCity = string.Join(" ", list1.Where(x => !string.IsNullOrEmpty(x)).ToArray());
+                var zipCityParts = new List<string> { this.Zip, this.City };
+                var zipCity = string.Join(" ", zipCityParts.Where(x => !string.IsNullOrEmpty(x)).ToArray());
 
                 // Street and zip/city go on separate lines; with both missing the result is an
                 // empty string.
-                var list2 = new List<string> { this.Street, zipCity };
-                return String.Join(Environment.NewLine, list2.Where(x => !string.IsNullOrEmpty(x)).ToArray());
+                var addressParts = new List<string> { this.Street, zipCity };
+                return String.Join(Environment.NewLine, addressParts.Where(x => !string.IsNullOrEmpty(x)).ToArray());
             }
         }
 

@@ -333,7 +333,7 @@ namespace mivovel
                   .SetVal(1, 70, T_STRING, "Name der zugelassenen Software"));
                 bdtValueList.Add(new BdtValue("0104", bdtData.general.hardwareName, M_BDT) // Hardwarename
                   .SetVal(1, 70, T_STRING, "Hardware | M"));
-                bdtValueList.Add(new BdtValue("0201", bdtData.general.AestablishmentNo, M_BDT) // Arztnummer der Praxis
+                bdtValueList.Add(new BdtValue("0201", bdtData.general.establishmentNo, M_BDT) // Arztnummer der Praxis
                   .SetVal(7, 9, T_NUM, "Arztnummer (7 bis 9 Stellen)"));
                 bdtValueList.Add(new BdtValue("0202", bdtData.general.practiceTyp, M_BDT) // Kennzeichen der Praxis
                   .SetVal(1, 1, T_NUM, "Praxistyp"));
@@ -1034,7 +1034,7 @@ namespace mivovel
                           .SetVal(0, 70, T_STRING, "Gutachten-Bezeichnung"));
                     }
 
-                    bdtValueList.Add(new BdtValue("5098", general.AestablishmentNo, K_BDT) //hf genLANR Arztnummer des Behandlnden
+                    bdtValueList.Add(new BdtValue("5098", general.establishmentNo, K_BDT) //hf genLANR Arztnummer des Behandlnden
                       .SetVal(7, 9, T_NUM, "KV - Arztnummmer / 7 - 9 Stellen"));
                     bdtValueList.Add(new BdtValue("5099", general.longLivingDoctorNumber, K_BDT) //59 genLANR lebenslange Arztnummer
                       .SetVal(0, 70, T_STRING, "Lebenslange Arztnummer (LANR)"));

@@ -92,7 +92,7 @@ namespace mivovel
             /// The name starts with a capital A, unlike its sibling properties. Reflection, binding
             /// or serialization that goes by member name must use this exact spelling.
             /// </summary>
-            public string AestablishmentNo { get; set; }
+            public string establishmentNo { get; set; }
             public string longLivingDoctorNumber { get; set; }
             public string practiceTyp { get; set; }
             public string practiceStreet { get; set; }

@@ -39,8 +39,8 @@ namespace mivovel
                 // a null result.
                 doc.Load(inputFilePath);
 
-                BdtData bdtDataList = new BdtData();
-                bdtDataList.general = new BdtData.General();
+                BdtData bdtData = new BdtData();
+                bdtData.general = new BdtData.General();
                 // This is an absolute path, so it is evaluated from the document root whatever
                 // node it is called on. If the element is absent, generalNode is null. The scalar
                 // reads below then yield "", but the SelectNodes call on it further down throws,
@@ -48,20 +48,20 @@ namespace mivovel
                 XmlNode generalNode = doc.DocumentElement.SelectSingleNode("/bdt/general");
                 // ParseString with a key reads only the first matching direct child. A repeated
                 // element contributes only its first occurrence, and a missing one gives "".
-                bdtDataList.general.kbvNumber = ParseString(generalNode, "kbv_number");
-                bdtDataList.general.softwareResponsible = ParseString(generalNode, "software_responsible");
-                bdtDataList.general.softwareName = ParseString(generalNode, "software_name");
-                bdtDataList.general.hardwareName = ParseString(generalNode, "hardware_name");
-                bdtDataList.general.doctorNumberSender = ParseString(generalNode, "doctor_number_sender");
-                bdtDataList.general.AestablishmentNo = ParseString(generalNode, "establishment_no");
-                bdtDataList.general.longLivingDoctorNumber = ParseString(generalNode, "long_living_doctor_nummer");
-                bdtDataList.general.practiceTyp = ParseString(generalNode, "practice_typ");
-                bdtDataList.general.practiceStreet = ParseString(generalNode, "practice_street");
-                bdtDataList.general.practiceZipCity = ParseString(generalNode, "practice_zip_city");
-                bdtDataList.general.doctorIndicator = ParseString(generalNode, "doctor_indicator");
-                bdtDataList.general.practicePhoneNumber = ParseString(generalNode, "practice_phone_number");
-                bdtDataList.general.practiceFaxNumber = ParseString(generalNode, "practice_fax_number");
-                bdtDataList.general.practiceModemNumber = ParseString(generalNode, "practice_modem_number");
+                bdtData.general.kbvNumber = ParseString(generalNode, "kbv_number");
+                bdtData.general.softwareResponsible = ParseString(generalNode, "software_responsible");
+                bdtData.general.softwareName = ParseString(generalNode, "software_name");
+                bdtData.general.hardwareName = ParseString(generalNode, "hardware_name");
+                bdtData.general.doctorNumberSender = ParseString(generalNode, "doctor_number_sender");
+                bdtData.general.establishmentNo = ParseString(generalNode, "establishment_no");
+                bdtData.general.longLivingDoctorNumber = ParseString(generalNode, "long_living_doctor_nummer");
+                bdtData.general.practiceTyp = ParseString(generalNode, "practice_typ");
+                bdtData.general.practiceStreet = ParseString(generalNode, "practice_street");
+                bdtData.general.practiceZipCity = ParseString(generalNode, "practice_zip_city");
+                bdtData.general.doctorIndicator = ParseString(generalNode, "doctor_indicator");
+                bdtData.general.practicePhoneNumber = ParseString(generalNode, "practice_phone_number");
+                bdtData.general.practiceFaxNumber = ParseString(generalNode, "practice_fax_number");
+                bdtData.general.practiceModemNumber = ParseString(generalNode, "practice_modem_number");
 
                 // The general section is read before any patients. The patient loop below reads
                 // generalNode again for each patient, so it must stay assigned for the whole
@@ -71,7 +71,7 @@ namespace mivovel
                     BdtData.General.Doctor doctorBase = new BdtData.General.Doctor();
                     doctorBase.name = ParseString(doctor, "name");
                     doctorBase.groupVerbal = ParseString(doctor, "group_verbal");
-                    bdtDataList.general.doctorList.Add(doctorBase);
+                    bdtData.general.doctorList.Add(doctorBase);
                 }
                 // Each free category holds a name plus its text lines in document order. An empty
                 // text_list gives a category with an empty list rather than no category.
@@ -83,7 +83,7 @@ namespace mivovel
                     {
                         category.textList.Add(ParseString(textNode));
                     }
-                    bdtDataList.general.freeCatList.Add(category);
+                    bdtData.general.freeCatList.Add(category);
                 }
 
                 // Patients are added in document order. If /bdt/patients is missing, the loop runs
@@ -638,11 +638,11 @@ namespace mivovel
                     }
                     // A patient is added only after all its sections parse. Any exception discards
                     // the whole result, not just this patient.
-                    bdtDataList.patientList.Add(patient);
+                    bdtData.patientList.Add(patient);
 
                 }
 
-                return bdtDataList;
+                return bdtData;
             }
             catch (Exception ex)
             {

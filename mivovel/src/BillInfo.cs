@@ -9,6 +9,6 @@ namespace mivovel
         public string ikKasse { get; set; }
         public string abrechnungsDatum { get; set; }
         public int laufendeNummer { get; set; }
-        public string fillName { get; set; }
+        public string fileName { get; set; }
     }
 }

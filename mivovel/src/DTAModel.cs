@@ -15,13 +15,13 @@ namespace mivovel
         {
             try
             {
-                DtaDataObject DtaData = new XMLParser().createDataObject();
+                DtaDataObject dtaData = new XMLParser().createDataObject();
                 FillDataO fData = new FillDataO();
                 // Status 2 means live file, 1 trial file, anything else including the default 0 a
                 // test file.
                 int dtaStatus = AppSettings.Get<int>(AppSettings.DTA_STATUS, 0);
-                fData.setTestIndekator(dtaStatus);
-                var result = fData.splitDataObject(DtaData);
+                fData.setTestIndikator(dtaStatus);
+                var result = fData.splitDataObject(dtaData);
 
                 // A false result shows no message to the user, only this log line.
                 Log.Info(TAG, "is running : " + result);
@@ -36,7 +36,7 @@ namespace mivovel
                     else
                         type = " als Testdatei";
 
-                    this.callHandler(EventType.ON_MSG, "dta_success", "Die Rechnung wurde" + type + " erfolgreich ersstellt.");
+                    this.callHandler(EventType.ON_MSG, MSG.DTA_SUCCESS, "Die Rechnung wurde" + type + " erfolgreich ersstellt.");
                 }
             }
             catch(Exception e)

@@ -53,15 +53,15 @@ namespace mivovel
 
         public void InstallDakota()
         {
-            StringBuilder arugments = new StringBuilder();
-            arugments.Append("/s /l=\"C:\\logfile.txt\" ");
-            arugments.Append("TARGETDIR=\"C:\\Program Files (x86)\\ITSG\\dakotale\" ");
-            arugments.Append("DATENDIR=\"C:\\dakotale\" ");
-            arugments.Append("ALLUSERS=TRUE ");
-            arugments.Append("STARTMENU=\"ITSG\\dakota\\dakota.le\" ");
-            arugments.Append("SHORTCUT=\"dakota.le\"");
+            StringBuilder arguments = new StringBuilder();
+            arguments.Append("/s /l=\"C:\\logfile.txt\" ");
+            arguments.Append("TARGETDIR=\"C:\\Program Files (x86)\\ITSG\\dakotale\" ");
+            arguments.Append("DATENDIR=\"C:\\dakotale\" ");
+            arguments.Append("ALLUSERS=TRUE ");
+            arguments.Append("STARTMENU=\"ITSG\\dakota\\dakota.le\" ");
+            arguments.Append("SHORTCUT=\"dakota.le\"");
             cmdOne = new DakotaCommand(this);
-            cmdOne.StartCommand(DakotaCommand.SETUP, arugments.ToString(), DakotaCommand.CMD_SET_END);
+            cmdOne.StartCommand(DakotaCommand.SETUP, arguments.ToString(), DakotaCommand.CMD_SET_END);
             Log.Info(TAG, "install Dakota");
         }
 
@@ -129,13 +129,13 @@ namespace mivovel
                 {
                     // The finished command's handler is cleared before the next command is
                     // created, so its worker cannot report again through this object.
-                    dimiss(command);
+                    dismiss(command);
                     cmdOne = new DakotaCommand(this);
                     cmdOne.StartCommand(DakotaCommand.DAKOTA_30, "-x", DakotaCommand.CMD_ASS_END);
                 }
                 else
                 {
-                    dimiss(command);
+                    dismiss(command);
 
                     if (eventId == 200)
                     {
@@ -154,12 +154,12 @@ namespace mivovel
             {
                 if (eventId == 0 || eventId == 1)
                 {
-                    dimiss(command);
+                    dismiss(command);
                     Log.Info(TAG, "encodeDTA OK responseCode: " + eventId);
                 }
                 else
                 {
-                    dimiss(command);
+                    dismiss(command);
                     Log.Error(TAG, "encodeDTA Error responseCode: " + eventId);
                 }
             }
@@ -169,13 +169,13 @@ namespace mivovel
                 // 42, are failures.
                 if (eventId == 0)
                 {
-                    dimiss(command);
+                    dismiss(command);
                     Log.Info(TAG, "InstallDakota OK responseCode: " + eventId);
                     Restore();
                 }
                 else
                 {
-                    dimiss(command);
+                    dismiss(command);
                     Log.Error(TAG, "InstallDakota Error responseCode: " + eventId);
                 }
             }
@@ -185,13 +185,13 @@ namespace mivovel
                 // the assistant is started to set it up.
                 if (eventId == 10)
                 {
-                    dimiss(command);
+                    dismiss(command);
                     cmdOne = new DakotaCommand(this);
                     cmdOne.StartCommand(DakotaCommand.ASSISTENT_LE, "-start:10", DakotaCommand.CMD_DECODE_DTA);
                 }
                 else
                 {
-                    dimiss(command);
+                    dismiss(command);
                     Log.Error(TAG, "makeKeyClear Error responseCode: " + eventId);
                 }
             }
@@ -201,33 +201,33 @@ namespace mivovel
                 // line above.
                 if (eventId == 0 || eventId == 1)
                 {
-                    dimiss(command);
+                    dismiss(command);
                 }
                 else
                 {
-                    dimiss(command);
+                    dismiss(command);
                 }
             }
             else if (commandId == DakotaCommand.CMD_RUN_DAKOTA)
             {
                 if (eventId == 0 || eventId == 1)
                 {
-                    dimiss(command);
+                    dismiss(command);
                     Log.Verbose(TAG, "MakeStammdatenUpdate OK responseCode: " + eventId);
                 }
                 else
                 {
                     Log.Error(TAG, "MakeStammdatenUpdate Error responseCode: " + eventId);
-                    dimiss(command);
+                    dismiss(command);
                 }
             }
             else if (commandId == DakotaCommand.CMD_RESTORE_DATA)
             {
-                dimiss(command);
+                dismiss(command);
             }
             else if (commandId == DakotaCommand.CMD_ENCODE_DTA)
             {
-                dimiss(command);
+                dismiss(command);
             }
         }
 
@@ -235,7 +235,7 @@ namespace mivovel
         /// Setting the parameter to null only changes the local copy; the caller's field keeps the
         /// reference. The effect is that KillCommand clears the handler.
         /// </summary>
-        public bool dimiss(DakotaCommand command)
+        public bool dismiss(DakotaCommand command)
         {
             if (command != null)
             {

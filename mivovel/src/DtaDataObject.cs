@@ -42,7 +42,7 @@ namespace mivovel
 
         //03 Versichertendaten, Leistungen und Zuzahlungen
         //info: neue verordung
-        public List<Verordnungen> verordungList = new List<Verordnungen>();
+        public List<Verordnungen> verordnungList = new List<Verordnungen>();
 
         public class Verordnungen
         {

@@ -196,7 +196,7 @@ namespace mivovel
                     // port number.
                     sbyte cmdret = CT_init(portId, portId);
                     StopTerminal(portId);
-                    if (cmdret == 0)
+                    if (cmdret == OK)
                     {
                         return true;
                     }
@@ -231,15 +231,15 @@ namespace mivovel
 
         /// <summary>
         /// Every exception from opening or reading is logged and turned into one error message for
-        /// the host. If the port cannot be opened, intTerminal returns null, and the exception that
-        /// follows lands in the same catch. The records are read by this instance, which holds the
-        /// controller.
+        /// the host. If the port cannot be opened, initTerminal returns null, and the exception
+        /// that follows lands in the same catch. The records are read by this instance, which holds
+        /// the controller.
         /// </summary>
         public void LoadDataFromTerminal(int portId)
         {
             try
             {
-                if (intTerminal(portId) == null)
+                if (initTerminal(portId) == null)
                 {
                     throw new InvalidOperationException("port " + portId + " does not open");
                 }
@@ -259,12 +259,12 @@ namespace mivovel
         /// port stays open for the caller. The instance is created first, because its constructor
         /// may scan ports, and that scan opens and closes each port.
         /// </summary>
-        public static EGKTerminal intTerminal(int portId)
+        public static EGKTerminal initTerminal(int portId)
         {
             try
             {
                 EGKTerminal terminal = new EGKTerminal();
-                if (CT_init(portId, portId) == 0)
+                if (CT_init(portId, portId) == OK)
                 {
                     return terminal;
                 }
@@ -298,10 +298,10 @@ namespace mivovel
                 int lenRes = 1024;
                 byte[] command;
                 byte[] response = new byte[1024];
-                byte[] res2 = new byte[1024];
-                byte[] res3 = new byte[1024];
-                int lenRes2 = 1024;
-                int lenRes3 = 1024;
+                byte[] responseVd = new byte[1024];
+                byte[] responsePd = new byte[1024];
+                int lenResVd = 1024;
+                int lenResPd = 1024;
 
                 String strZusAbr = " ";
                 String strBesAbr = " ";
@@ -366,9 +366,9 @@ namespace mivovel
                             // Fields are joined with ", " and the record ends with "\n\r\n\r".
                             // Changing the order of the fields changes the record the host
                             // receives.
-                            byte[] tmp = new byte[lenRes - 2];
-                            Array.Copy(response, tmp, lenRes - 2);
-                            KvkResult kvkDaten = new KvkResult(tmp);
+                            byte[] kvk = new byte[lenRes - 2];
+                            Array.Copy(response, kvk, lenRes - 2);
+                            KvkResult kvkDaten = new KvkResult(kvk);
                             StringBuilder strRes = new StringBuilder();
                             strRes.Append(kvkDaten.KrankenKassenName + ", ");
                             strRes.Append(kvkDaten.KrankenKassenNummer + ", ");
@@ -396,9 +396,9 @@ namespace mivovel
                         {
                             // This status is handled the same way: the same fields, parsed and
                             // formatted identically.
-                            byte[] tmp = new byte[lenRes - 2];
-                            Array.Copy(response, tmp, lenRes - 2);
-                            KvkResult kvkDaten = new KvkResult(tmp);
+                            byte[] kvk = new byte[lenRes - 2];
+                            Array.Copy(response, kvk, lenRes - 2);
+                            KvkResult kvkDaten = new KvkResult(kvk);
                             StringBuilder strRes = new StringBuilder();
                             strRes.Append(kvkDaten.KrankenKassenName + ", ");
                             strRes.Append(kvkDaten.KrankenKassenNummer + ", ");
@@ -549,17 +549,17 @@ namespace mivovel
 
                         // read Persönliche Vd (EF.PD)
                         dad = 0; sad = 2; lenCmd = 7;
-                        // The personal data go into res3 and the VD into res2, in separate
-                        // buffers. Both responses must still be intact when EgkResult is built
-                        // below.
-                        lenRes3 = 1024;
+                        // The personal data go into responsePd and the VD into responseVd, in
+                        // separate buffers. Both responses must still be intact when EgkResult is
+                        // built below.
+                        lenResPd = 1024;
                         command = new byte[7] { 0x00, 0xB0, 0x81, 0x00, 0x00, 0x00, 0x00 };
-                        CT_data(portId, ref dad, ref sad, lenCmd, command, ref lenRes3, res3);
-                        showResponse(res3, lenRes3, 9);
+                        CT_data(portId, ref dad, ref sad, lenCmd, command, ref lenResPd, responsePd);
+                        showResponse(responsePd, lenResPd, 9);
 
-                        if (res3[lenRes3 - 2] == 0x90)
+                        if (responsePd[lenResPd - 2] == 0x90)
                         {
-                            int length = res3[lenRes3 - 1];
+                            int length = responsePd[lenResPd - 1];
                         }
 
 
@@ -568,18 +568,18 @@ namespace mivovel
 
                         // read Vd (EF.VD)
                         dad = 0; sad = 2; lenCmd = 7;
-                        lenRes2 = 1024;
+                        lenResVd = 1024;
                         command = new byte[7] { 0x00, 0xB0, 0x82, 0x00, 0x00, 0x00, 0x00 };
-                        CT_data(portId, ref dad, ref sad, lenCmd, command, ref lenRes2, res2);
-                        if (res2[lenRes2 - 2] == 0x90 && res2[lenRes2 - 1] == 0x00)
+                        CT_data(portId, ref dad, ref sad, lenCmd, command, ref lenResVd, responseVd);
+                        if (responseVd[lenResVd - 2] == 0x90 && responseVd[lenResVd - 1] == 0x00)
                         {
-                            byte[] tmp1 = new byte[lenRes3 - 2];
-                            byte[] tmp2 = new byte[lenRes2 - 2];
-                            Array.Copy(res3, tmp1, lenRes3 - 2);
-                            Array.Copy(res2, tmp2, lenRes2 - 2);
+                            byte[] pd = new byte[lenResPd - 2];
+                            byte[] vd = new byte[lenResVd - 2];
+                            Array.Copy(responsePd, pd, lenResPd - 2);
+                            Array.Copy(responseVd, vd, lenResVd - 2);
                             // EgkResult receives both data parts, each without its status bytes:
                             // the personal data first, then the VD.
-                            EgkResult egkDaten = new EgkResult(tmp1, tmp2);
+                            EgkResult egkDaten = new EgkResult(pd, vd);
 
                             StringBuilder strRes = new StringBuilder();
                             strRes.Append(egkDaten.AllgemeineVersicherungsdaten.Versicherter.Versicherungsschutz.Kostentraeger.Name + ", ");
@@ -593,10 +593,10 @@ namespace mivovel
                             strRes.Append(egkDaten.PersoenlicheVersichertendaten.Versicherter.Person.Namenszusatz + " " + egkDaten.PersoenlicheVersichertendaten.Versicherter.Person.Vorsatzwort + ", ");
                             strRes.Append(egkDaten.PersoenlicheVersichertendaten.Versicherter.Person.Nachname + ", ");
                             strRes.Append(egkDaten.PersoenlicheVersichertendaten.Versicherter.Person.Geburtsdatum + ", ");
-                            string tmpStr = egkDaten.PersoenlicheVersichertendaten.Versicherter.Person.StrassenAdresse.Strasse;
+                            string street = egkDaten.PersoenlicheVersichertendaten.Versicherter.Person.StrassenAdresse.Strasse;
                             // A null or empty street selects the Postfach address instead. Both
                             // layouts produce four fields, so the field count stays the same.
-                            if (tmpStr == null || tmpStr.Length < 1)
+                            if (street == null || street.Length < 1)
                             {
                                 strRes.Append("Postfach: " + egkDaten.PersoenlicheVersichertendaten.Versicherter.Person.PostfachAdresse.Postfach + ", ");
                                 strRes.Append(egkDaten.PersoenlicheVersichertendaten.Versicherter.Person.PostfachAdresse.Land.Wohnsitzlaendercode + ", ");
@@ -678,7 +678,7 @@ namespace mivovel
 
         private bool checkCommand(sbyte cmdreturn)
         {
-            if (cmdreturn == 0)
+            if (cmdreturn == OK)
             {
                 return true;
             }

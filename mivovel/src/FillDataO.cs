@@ -36,9 +36,9 @@ namespace mivovel
 
         #region Functions public
 
-        public void setTestIndekator(int testIndekator)
+        public void setTestIndikator(int testIndikator)
         {
-            this.testindikator = testIndekator;
+            this.testindikator = testIndikator;
         }
 
         /**
@@ -54,7 +54,7 @@ namespace mivovel
             SortedDictionary<string, decimal> overallAmountDictionary = new SortedDictionary<string, decimal>();
 
             StringBuilder billSb = new StringBuilder();
-            string invstr, versichertenKasseUTF8 = "", versichertenStatus = "", checkedAnnahmeIK; //Strings
+            string invoiceFkt, nameVersicherung = "", versichertenStatus = "", checkedAnnahmeIK; //Strings
 
             // Nachrichten-Kopfsatz
 
@@ -76,7 +76,7 @@ namespace mivovel
                 checkedAnnahmeIK = validData.CheckData("dataObject.iKAnnahme", dataObject.ik_Annahme);
             }
             billSb.Append("+" + checkedAnnahmeIK); //Annahmestelle/Abrechnungsstelle
-            DateTime now = System.DateTime.Now;
+            DateTime now = DateTime.Now;
             billSb.Append("+" + now.ToString("yyyyMMdd") + ":" + now.ToString("HHmm")); //Datum:Uhrzeit JETZT
             // Wenn das Feld leer gelassen wird oder ausschließlich die Zeichen "0" beinhaltet, 
             // wird dies vom DTA-Verfahren temporär wieder auf "1" gesetzt. 
@@ -84,7 +84,7 @@ namespace mivovel
             billSb.Append("+" + laufendeNummer.runningNumber.PadLeft(5, '0'));
             billSb.Append("+O"); //Anwendungsreferenz
 
-            string ik = validData.CheckData("dataObject.ik", dataObject.ik) ?? "";
+            string ik = validData.CheckData("dataObject.ik", dataObject.ik);
             try
             {
                 // Sender ID is "SL", six characters of the IK from index 2, "S" and the month; an
@@ -112,29 +112,29 @@ namespace mivovel
             segmentCounter++;
 
             // Fehlerkorrektur
-            string datagest;
-            datagest = "FKT+01+";
-            datagest += "+" + validData.CheckData("dataObject.ik", dataObject.ik); //Krankenhaus/Lieferant IK
-            datagest += "+" + validData.CheckData("dataObject.ik_EM", dataObject.ik_EM);//kostenträger IK
-            datagest += "+" + validData.CheckData("dataObject.ik_EM", dataObject.ik_EM); //? IK der Krankenkasse?
+            string fktSegment;
+            fktSegment = "FKT+01+";
+            fktSegment += "+" + validData.CheckData("dataObject.ik", dataObject.ik); //Krankenhaus/Lieferant IK
+            fktSegment += "+" + validData.CheckData("dataObject.ik_EM", dataObject.ik_EM);//kostenträger IK
+            fktSegment += "+" + validData.CheckData("dataObject.ik_EM", dataObject.ik_EM); //? IK der Krankenkasse?
 
-            // invstr is the FKT segment without the trailing provider IK; it is reused as the FKT
-            // line of the invoice message, while the first message gets the full line.
-            invstr = datagest + "+'\n";
-            datagest += "+" + validData.CheckData("dataObject.ik", dataObject.ik) + "'\n"; //Krankenhaus/Lieferant erneut
-            billSb.Append(datagest);
+            // invoiceFkt is the FKT segment without the trailing provider IK; it is reused as the
+            // FKT line of the invoice message, while the first message gets the full line.
+            invoiceFkt = fktSegment + "+'\n";
+            fktSegment += "+" + validData.CheckData("dataObject.ik", dataObject.ik) + "'\n"; //Krankenhaus/Lieferant erneut
+            billSb.Append(fktSegment);
 
             segmentCounter++;
 
             // Transaktions- Identifikation TAN nach §302
-            string transapation = "REC+";
+            string recSegment = "REC+";
             /* REC7.2 */
-            transapation += laufendeNummer.GlobalInvoiceNumber;
+            recSegment += laufendeNummer.GlobalInvoiceNumber;
 
             // The same REC segment string is appended to both messages, so both carry the same
             // invoice number and date.
-            transapation += ":0+" + now.ToString("yyyyMMdd") + "+1" + "\'\n";
-            billSb.Append(transapation);
+            recSegment += ":0+" + now.ToString("yyyyMMdd") + "+1" + "\'\n";
+            billSb.Append(recSegment);
 
             // Rechnung
             StringBuilder invBill = new StringBuilder();
@@ -148,27 +148,27 @@ namespace mivovel
             invBill.Append(":16:0:0'\n");
 
             checkCounter++;
-            invBill.Append(invstr);
+            invBill.Append(invoiceFkt);
             checkCounter++;
-            invBill.Append(transapation);
+            invBill.Append(recSegment);
 
-            if (dataObject.verordungList.Count < 1)
+            if (dataObject.verordnungList.Count < 1)
             {
                 validData.WriteError("Es fehlen alle Verordnungen bei einem Patienten");
             }
 
 
             var versCounter = 0;
-            foreach (DtaDataObject.Verordnungen versichertenKasse in dataObject.verordungList)
+            foreach (DtaDataObject.Verordnungen verordnung in dataObject.verordnungList)
             {
-                versichertenKasseUTF8 = versichertenKasse.nameVersicherung;
+                nameVersicherung = verordnung.nameVersicherung;
 
-                validData.patientName = versichertenKasse.nachname + ", " + versichertenKasse.vorname;
+                validData.patientName = verordnung.nachname + ", " + verordnung.vorname;
 
                 checkCounter++;
                 invBill.Append("INV");
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.versichertenNummer", versichertenKasse.versichertenNummer));
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.versichertenStatus", versichertenKasse.versichertenStatus));
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.versichertenNummer", verordnung.versichertenNummer));
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.versichertenStatus", verordnung.versichertenStatus));
                 // versCounter is a zero-based position of the prescription in this insurer's list.
                 invBill.Append("++" + versCounter.ToString() + "+");
                 versCounter++;
@@ -176,33 +176,33 @@ namespace mivovel
                 //Versichertenstammdaten
                 checkCounter++;
                 invBill.Append("NAD");
-                invBill.Append("+" + ReplaceString(validData.CheckVerordnung("verordnung.nachname", versichertenKasse.nachname)));
-                invBill.Append("+" + ReplaceString(validData.CheckVerordnung("verordnung.vorname", versichertenKasse.vorname)));
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.geburtsdatum", versichertenKasse.geburtsdatum));
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.strasseNr", ReplaceString(versichertenKasse.strasseNr)));
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.plz", versichertenKasse.plz));
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.wohnort", ReplaceString(versichertenKasse.wohnort)));
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.laenderkennzeichen", versichertenKasse.laenderkennzeichen));
+                invBill.Append("+" + ReplaceString(validData.CheckVerordnung("verordnung.nachname", verordnung.nachname)));
+                invBill.Append("+" + ReplaceString(validData.CheckVerordnung("verordnung.vorname", verordnung.vorname)));
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.geburtsdatum", verordnung.geburtsdatum));
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.strasseNr", ReplaceString(verordnung.strasseNr)));
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.plz", verordnung.plz));
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.wohnort", ReplaceString(verordnung.wohnort)));
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.laenderkennzeichen", verordnung.laenderkennzeichen));
                 invBill.Append("'\n");
 
                 //Verordnungsspezifische-Zusatzdaten
                 checkCounter++;
                 invBill.Append("ERS");
-                var start = validData.CheckVerordnung("verordnung.beginnLeistung", versichertenKasse.beginnLeistung);
+                var start = validData.CheckVerordnung("verordnung.beginnLeistung", verordnung.beginnLeistung);
                 invBill.Append("+" + start); // Beginn der Leistung
                 invBill.Append("'\n");
 
                 // Checks each prescription's receiving office against the one put in the header,
                 // so mismatches are reported per patient.
-                validData.CheckValidAnnahmeIK(versichertenKasse.annahmeStelle, checkedAnnahmeIK);
+                validData.CheckValidAnnahmeIK(verordnung.annahmeStelle, checkedAnnahmeIK);
                 validData.WriteIKError();
 
-                if (versichertenKasse.leistungenList.Count < 1)
+                if (verordnung.leistungenList.Count < 1)
                 {
                     validData.WriteError("Es fehlen alle Leistungen bei einem Patienten");
                 }
 
-                foreach (var positionen in versichertenKasse.leistungenList)
+                foreach (var positionen in verordnung.leistungenList)
                 {
                     if (positionen.positionenList.Count < 1)
                     {
@@ -217,40 +217,40 @@ namespace mivovel
                         invBill.Append(":" + validData.CheckPos("position.tarifkennzeichen", position.tarifkennzeichen));
                         invBill.Append("+" + validData.CheckPos("position.positionsnummer", position.positionsnummer));
                         invBill.Append("+" + validData.CheckAmount(position.anzahl));
-                        var eb = validData.CheckMoney("position.einzelbetrag", position.einzelbetrag);
-                        invBill.Append("+" + eb);
+                        var einzelbetrag = validData.CheckMoney("position.einzelbetrag", position.einzelbetrag);
+                        invBill.Append("+" + einzelbetrag);
 
                         invBill.Append ("+'\n");
 
                         //Zusatzzeilen Leistung ZZL
                         StringBuilder zzlSb = new StringBuilder();
                         zzlSb.Append("ZZL");
-                        var sDatum = validData.CheckPos("position.datum", position.datum);
-                        var searchVon = validData.CheckPos("position.uhrzeit_", position.uhrzeit.ToString() ?? "", position.datum);
-                        // searchBis is checked against the start time as well, so CheckPos can
+                        var startDatum = validData.CheckPos("position.datum", position.datum);
+                        var uhrzeitVon = validData.CheckPos("position.uhrzeit_", position.uhrzeit.ToString(), position.datum);
+                        // uhrzeitBis is checked against the start time as well, so CheckPos can
                         // relate both; the null-conditional keeps a missing time from throwing.
-                        var searchBis = validData.CheckPos("position.uhrzeitBis", position.uhrzeit?.ToString() ?? "", position.uhrzeitBis?.ToString() ?? "", position.datum);   
-                        var enDatum = sDatum;
+                        var uhrzeitBis = validData.CheckPos("position.uhrzeitBis", position.uhrzeit?.ToString() ?? "", position.uhrzeitBis?.ToString() ?? "", position.datum);   
+                        var endDatum = startDatum;
 
                         //correct time format for night times (20:00 to 06:00) of next day
-                        if(!string.IsNullOrEmpty(sDatum) && !string.IsNullOrEmpty(searchVon) && Regex.IsMatch(searchVon, "^\\d{4}$") && !string.IsNullOrEmpty(searchBis) && Regex.IsMatch(searchBis, "^\\d{4}$")) {
+                        if(!string.IsNullOrEmpty(startDatum) && !string.IsNullOrEmpty(uhrzeitVon) && Regex.IsMatch(uhrzeitVon, "^\\d{4}$") && !string.IsNullOrEmpty(uhrzeitBis) && Regex.IsMatch(uhrzeitBis, "^\\d{4}$")) {
                             // A "from" time later than the "to" time (compared as four-digit
                             // strings, e.g. 2200 > 0600) means the service ran past midnight, so
                             // the end date becomes the next day: 20240105 with 2200-0600 gives end
                             // date 20240106. Only applied when both times are exactly four digits,
                             // otherwise the end date stays equal to the start date.
-                            if (String.Compare(searchVon, searchBis) > 0)
+                            if (String.Compare(uhrzeitVon, uhrzeitBis) > 0)
                             {
-                                var date = DateTime.ParseExact(sDatum, "yyyyMMdd", null);
+                                var date = DateTime.ParseExact(startDatum, "yyyyMMdd", null);
                                 var nextday = date.AddDays(1);
-                                enDatum = nextday.ToString("yyyyMMdd");
+                                endDatum = nextday.ToString("yyyyMMdd");
                             }
                         }
 
-                        zzlSb.Append("+" + sDatum);
-                        zzlSb.Append("+" + searchVon); //[HHMM]
-                        zzlSb.Append("+" + enDatum);
-                        zzlSb.Append("+" + searchBis + "++"); //[HHMM]
+                        zzlSb.Append("+" + startDatum);
+                        zzlSb.Append("+" + uhrzeitVon); //[HHMM]
+                        zzlSb.Append("+" + endDatum);
+                        zzlSb.Append("+" + uhrzeitBis + "++"); //[HHMM]
                         zzlSb.Append("'\n");
 
                         // The same ZZL line is repeated once per counted unit, and each copy is a
@@ -266,16 +266,16 @@ namespace mivovel
                 }
                 checkCounter++;
                 invBill.Append("ZSP");// Zusätzliche Angaben zur Leistung + Steuerdaten
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.betriebsstaettennummer", versichertenKasse.betriebsstaettennummer)); // Identifikationsmerkmal erbringendes Krankenhaus / Apotheke
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.betriebsstaettennummer", verordnung.betriebsstaettennummer)); // Identifikationsmerkmal erbringendes Krankenhaus / Apotheke
                 invBill.Append("+333333300"); // Artznummer / Therapeutennummer
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.approved_date", versichertenKasse.approved_date)); // Genehmigungsdatum
-                invBill.Append("++" + validData.CheckVerordnung("verordnung.startDate", versichertenKasse.startDate)); //Beginn Verordnung
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.endDate", versichertenKasse.endDate)); // Ende Verordnung
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.approved_date", verordnung.approved_date)); // Genehmigungsdatum
+                invBill.Append("++" + validData.CheckVerordnung("verordnung.startDate", verordnung.startDate)); //Beginn Verordnung
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.endDate", verordnung.endDate)); // Ende Verordnung
                 invBill.Append("'\n");
 
-                if (validData.CheckDiagList(versichertenKasse.diagnoseList))
+                if (validData.CheckDiagList(verordnung.diagnoseList))
                 {
-                    foreach (var diagnose in versichertenKasse.diagnoseList)
+                    foreach (var diagnose in verordnung.diagnoseList)
                     {
             
                         checkCounter++;
@@ -289,23 +289,23 @@ namespace mivovel
 
                 checkCounter++;
                 invBill.Append("SKZ");  // Steuerdaten überweisende Verordnung
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.approved_nr", versichertenKasse.approved_nr)); // Identifikationsmerkmal
-                invBill.Append("+" + validData.CheckVerordnung("verordnung.createdDate", versichertenKasse.createdDate)); // Datum der Verordnung
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.approved_nr", verordnung.approved_nr)); // Identifikationsmerkmal
+                invBill.Append("+" + validData.CheckVerordnung("verordnung.createdDate", verordnung.createdDate)); // Datum der Verordnung
                 invBill.Append("+O1");
                 invBill.Append("'\n");
 
                 checkCounter++;
                 invBill.Append("BES");
-                invBill.Append("+" + validData.CheckMoney("verordnung.overallAmount", versichertenKasse.overallAmount)); //Summe der Beträge
+                invBill.Append("+" + validData.CheckMoney("verordnung.overallAmount", verordnung.overallAmount)); //Summe der Beträge
                 invBill.Append("'\n");
 
                 // overallAmount.Value throws InvalidOperationException when the amount is null;
                 // that reaches splitDataObject's general catch, not the validation error list.
-                billOverallAmount += versichertenKasse.overallAmount.Value;
+                billOverallAmount += verordnung.overallAmount.Value;
 
                 // Only the first character of the insured status selects the GES group; 5, 3 and 1
                 // map to 51, 31 and 11, anything else including an empty status goes to 99.
-                char statusKey = versichertenKasse.versichertenStatus.Length >= 1 ? versichertenKasse.versichertenStatus[0] : '0';
+                char statusKey = verordnung.versichertenStatus.Length >= 1 ? verordnung.versichertenStatus[0] : '0';
                 switch (statusKey)
                 {
                     case '5':
@@ -329,7 +329,7 @@ namespace mivovel
 
                 // Per-status subtotals sum to billOverallAmount, since both are increased by the
                 // same amount for each prescription.
-                overallAmountDictionary[versichertenStatus] += versichertenKasse.overallAmount.Value;
+                overallAmountDictionary[versichertenStatus] += verordnung.overallAmount.Value;
 
                 // Cleared so errors raised after the loop are not attributed to the last patient.
                 validData.patientName = "";
@@ -356,12 +356,12 @@ namespace mivovel
 
             // SortedDictionary writes the status groups in key order (11, 31, 51, 99), one GES
             // segment each, after the overall GES+00 line.
-            foreach (var version in overallAmountDictionary)
+            foreach (var statusAmount in overallAmountDictionary)
             {
                 segmentCounter++;
-                string formatVersion = ReplacePoint(String.Format("{0:f}", version.Value));
+                string formatStatus = ReplacePoint(String.Format("{0:f}", statusAmount.Value));
 
-                billSb.Append("GES+" + version.Key + "+" + formatVersion + "+" + formatVersion + "'\n");
+                billSb.Append("GES+" + statusAmount.Key + "+" + formatStatus + "+" + formatStatus + "'\n");
             }
 
             billSb.Append("NAM");
@@ -432,7 +432,7 @@ namespace mivovel
 
             // Both messages exist only as text up to here; files are written only after validation
             // passed and the running number was saved.
-            return writeBill(dataObject, billSb.ToString(), laufendeNummer, versichertenKasseUTF8, billOverallAmount);
+            return writeBill(dataObject, billSb.ToString(), laufendeNummer, nameVersicherung, billOverallAmount);
 
         }
         #endregion
@@ -441,15 +441,15 @@ namespace mivovel
 
         // Creates auftragsdatensatz and saves it to a folder.
         // Saves the bill to a folder.
-        private bool writeBill(DtaDataObject data, string auftrag, NumberBill laufendeNummer, string nameVersicherung, decimal gesamtSumme)
+        private bool writeBill(DtaDataObject data, string bill, NumberBill laufendeNummer, string nameVersicherung, decimal gesamtSumme)
         {
             // Create Auftragsdatensatz File
-            string auftragsDateiName = createAuftragsdatei(auftrag, data, laufendeNummer);
+            string auftragsDateiName = createAuftragsdatei(bill, data, laufendeNummer);
 
 
             
             
-                Log.Info(TAG, auftrag);
+                Log.Info(TAG, bill);
 
                 string path = "";
                 string savePath = AppSettings.Get(AppSettings.DTA_SAVE_DIR, string.Empty);
@@ -475,9 +475,9 @@ namespace mivovel
                 Log.Verbose(TAG, "PATH:  " + path);
                 // ISO 8859-1, the character set UNOC that UNB names: one byte per character, as the
                 // order file's byte count takes it.
-                System.IO.File.WriteAllText(path, auftrag, Encoding.GetEncoding("ISO-8859-1"));
+                System.IO.File.WriteAllText(path, bill, Encoding.GetEncoding("ISO-8859-1"));
 
-                System.IO.File.WriteAllText(savePathArchive, auftrag, Encoding.GetEncoding("ISO-8859-1"));
+                System.IO.File.WriteAllText(savePathArchive, bill, Encoding.GetEncoding("ISO-8859-1"));
 
                 // URbelege erstellen
                 CreateUrbelege(data, auftragsDateiName, laufendeNummer, nameVersicherung, gesamtSumme);
@@ -523,17 +523,17 @@ namespace mivovel
             try
             {
                 List<DtaDataObject> dataList = new List<DtaDataObject>();
-                SortedSet<string> chListCH_NoDouble = new SortedSet<string>();
+                SortedSet<string> kassenIKs = new SortedSet<string>();
 
                 try
                 {
                     //Liste mit Versicherungs-IKs fuellen (Dubletten sind entfernt).
-                    foreach (DtaDataObject.Verordnungen versichertenKasse in mData.verordungList)
+                    foreach (DtaDataObject.Verordnungen verordnung in mData.verordnungList)
                     {
                         // SortedSet removes duplicate insurer IKs and gives a stable, sorted
                         // order, so each insurer gets exactly one payload; a prescription with a
                         // null insurer makes Add throw, which is caught below.
-                        chListCH_NoDouble.Add(versichertenKasse.versichertenKasse);
+                        kassenIKs.Add(verordnung.versichertenKasse);
                         //ERROR wenn Daten fehlen
                     }
                 }
@@ -545,21 +545,21 @@ namespace mivovel
                 
 
                 //Fuellung der DataObjects mit den Verordnungen....
-                foreach (string iKVK in chListCH_NoDouble)
+                foreach (string kassenIK in kassenIKs)
                 {
                     DtaDataObject dataObject_kk = new DtaDataObject();
 
-                    foreach (DtaDataObject.Verordnungen patient in mData.verordungList)
+                    foreach (DtaDataObject.Verordnungen patient in mData.verordnungList)
                     {
                         // A null insurer IK would have failed the set above, so Equals is only
                         // reached with non-null values.
-                        if (patient.versichertenKasse.Equals(iKVK))
+                        if (patient.versichertenKasse.Equals(kassenIK))
                         {
-                            dataObject_kk.verordungList.Add(patient);
+                            dataObject_kk.verordnungList.Add(patient);
                         }
 
                         //Uebernehmen der Annahmestelle
-                        if (patient.annahmeStelle != null && patient.versichertenKasse.Equals(iKVK))
+                        if (patient.annahmeStelle != null && patient.versichertenKasse.Equals(kassenIK))
                         {
                             if (dataObject_kk.ik_Annahme == null)
                             {
@@ -577,7 +577,7 @@ namespace mivovel
                     dataObject_kk.bezirk = mData.bezirk;
                     dataObject_kk.bundesland = mData.bundesland;
                     dataObject_kk.ik = mData.ik;
-                    dataObject_kk.ik_EM = iKVK;
+                    dataObject_kk.ik_EM = kassenIK;
                     dataObject_kk.name1_AbrechnungStelle = mData.name1_AbrechnungStelle;
                     dataObject_kk.name2_AbrechnungStelle = mData.name2_AbrechnungStelle;
                     dataObject_kk.name3_AbrechnungStelle = mData.name3_AbrechnungStelle;
@@ -639,45 +639,45 @@ namespace mivovel
         public string createAuftragsdatei(string bill, DtaDataObject data, NumberBill laufendeNummer)
         {
             string nameAuftrag = "";
-            StringBuilder ssb = new StringBuilder();
+            StringBuilder auftrag = new StringBuilder();
 
             /* AUFTRAGSDATENSATZ */
 
             // Satzart Auftragssatz
-            ssb.Append("500000");
+            auftrag.Append("500000");
 
             // Version
-            ssb.Append("01");
+            auftrag.Append("01");
 
             // Satzlaenge eines 302-Auftrags
-            ssb.Append("00000348");
+            auftrag.Append("00000348");
 
             // Anzahl Datenträger
-            ssb.Append("000");
+            auftrag.Append("000");
 
             // Nutzdaten-Typ 
             // ESOL0 - Leistungserbringer schickt Daten an Krankenkasse (Test)
             // TSOL0 - Leistungserbringer schickt Daten an Krankenkasse (Produktiv)
             if (testindikator == 2)//test
             {
-                ssb.Append("ESOL0");
+                auftrag.Append("ESOL0");
             }
             else
             {
-                ssb.Append("TSOL0");
+                auftrag.Append("TSOL0");
             }
 
             // Dateinummer
-            ssb.Append(laufendeNummer.transferNumber);
+            auftrag.Append(laufendeNummer.transferNumber);
 
             // Reserve
-            ssb.Append("     ");
+            auftrag.Append("     ");
 
             // IK-Empfänger
-            ssb.Append(data.ik.PadRight(15, ' '));
+            auftrag.Append(data.ik.PadRight(15, ' '));
 
             // IK-Versender
-            ssb.Append(data.ik.PadRight(15, ' '));
+            auftrag.Append(data.ik.PadRight(15, ' '));
 
             // IK-Abrechnungsempfaenger
             string ikEm = "";
@@ -695,95 +695,95 @@ namespace mivovel
             }
 
             // Ziel => Empfang
-            ssb.Append(ikEm);
+            auftrag.Append(ikEm);
             // The receiving IK is written twice, for the target and the receipt fields.
-            ssb.Append(ikEm);
+            auftrag.Append(ikEm);
 
             // Verfahrenskennung
-            ssb.Append("000000");
+            auftrag.Append("000000");
 
             // Kundennummer Empfänger
-            ssb.Append("000000");
+            auftrag.Append("000000");
 
             // Nutzdaten-Dateinamen -> muss eindeutig sein
             string ik = data.ik ?? "";
-            DateTime now = System.DateTime.Now;
+            DateTime now = DateTime.Now;
             // Same name scheme as the sender ID in the UNB segment, but without a guard: an IK
             // shorter than 8 characters throws here.
             nameAuftrag = "SL" + ik.Substring(2, 6) + "S" + now.ToString("MM");
-            ssb.Append(nameAuftrag);
+            auftrag.Append(nameAuftrag);
 
             // Zeitstempel Erstellung JETZT
-            ssb.Append(now.ToString("yyyyMMddHHmmss"));
+            auftrag.Append(now.ToString("yyyyMMddHHmmss"));
 
             // Dokumentenblock AusfüllanZahl Anlagen
             string count_doc = "0";
 
-            ssb.Append(count_doc.PadLeft(14, '0'));
+            auftrag.Append(count_doc.PadLeft(14, '0'));
 
             // Dokumentenblock Seitenzahlen
-            ssb.Append(count_doc.PadLeft(14, '0'));
+            auftrag.Append(count_doc.PadLeft(14, '0'));
 
             // Dokumentenblock gesamte Byteanzahl von allen PDF-Dateien
-            ssb.Append(count_doc.PadLeft(14, '0'));
+            auftrag.Append(count_doc.PadLeft(14, '0'));
 
             // Reserve
-            ssb.Append("000000");
+            auftrag.Append("000000");
 
             // Verschlüsselungskennung
-            ssb.Append("0");
+            auftrag.Append("0");
 
             // Nutzdaten-Block Anzahl Bytes (komprimiert und Textdateien)
-            string strLength = bill.Length.ToString() ?? "";
-            Log.Info("SIZE", ("size " + bill.Length.ToString()));
-            ssb.Append(strLength.PadLeft(12, '0'));
+            string strLength = bill.Length.ToString();
+            Log.Info("SIZE", "size " + bill.Length);
+            auftrag.Append(strLength.PadLeft(12, '0'));
 
             // Nutzdaten-Block Anzahl Bytes (unkomprimierte und Textdateien)
-            ssb.Append(strLength.PadLeft(12, '0'));
+            auftrag.Append(strLength.PadLeft(12, '0'));
 
             // Nutzdaten-Block Komprimierungskennzeichen
-            ssb.Append("I8");
+            auftrag.Append("I8");
 
             // Nutzdaten-Block Verschlüsselungsverfahren Schlüssel
-            ssb.Append("00");
+            auftrag.Append("00");
 
             // Nutzdaten-Block Komprimierungsart Name des Nutzdaten-Typs
-            ssb.Append("03");
+            auftrag.Append("03");
 
             // Version des verwendeten Satzbeschreibung
-            ssb.Append("03");
+            auftrag.Append("03");
 
             // Reserve
-            ssb.Append("   ");
+            auftrag.Append("   ");
 
             // Reserve
-            ssb.Append("00000");
+            auftrag.Append("00000");
 
             // Reserve
-            ssb.Append("00000000");
+            auftrag.Append("00000000");
 
             // Reserve
-            ssb.Append(" ");
+            auftrag.Append(" ");
 
             // Reserve
-            ssb.Append("00");
+            auftrag.Append("00");
 
             // Reserve
-            ssb.Append("0");
+            auftrag.Append("0");
 
             // Reserve
-            ssb.Append("0000000000");
+            auftrag.Append("0000000000");
 
             // Reserve
-            ssb.Append("000000");
+            auftrag.Append("000000");
 
             // Anwenderkennung
             string appKennung = " ";
-            ssb.Append(appKennung.PadLeft(28));
+            auftrag.Append(appKennung.PadLeft(28));
 
             // Reserve
             string reserve = "0";
-            ssb.Append(reserve.PadLeft(74, '0'));
+            auftrag.Append(reserve.PadLeft(74, '0'));
 
             string path = "";
             string savePath = AppSettings.Get(AppSettings.DTA_SAVE_DIR, string.Empty);
@@ -823,8 +823,8 @@ namespace mivovel
                 string pathE = path + "ESOL0" + laufendeNummer.transferNumber + ".AUF";
                 string savePathE = savePathArchive + "ESOL0" + laufendeNummer.transferNumber + ".AUF";
 
-                File.WriteAllText(pathE, ssb.ToString());
-                File.WriteAllText(savePathE, ssb.ToString());
+                File.WriteAllText(pathE, auftrag.ToString());
+                File.WriteAllText(savePathE, auftrag.ToString());
                 // The returned name without extension is also the payload file name and the prefix
                 // for the cover sheet files.
                 return "ESOL0" + laufendeNummer.transferNumber;
@@ -835,8 +835,8 @@ namespace mivovel
                 string pathT = path + "TSOL0" +  laufendeNummer.transferNumber + ".AUF";
                 string savePathT = savePathArchive + "TSOL0" + laufendeNummer.transferNumber + ".AUF";
 
-                File.WriteAllText(pathT, ssb.ToString());
-                File.WriteAllText(savePathT, ssb.ToString());
+                File.WriteAllText(pathT, auftrag.ToString());
+                File.WriteAllText(savePathT, auftrag.ToString());
                 return "TSOL0" + laufendeNummer.transferNumber;
             }
 
@@ -861,7 +861,7 @@ namespace mivovel
             // runningNumber is unpadded here and padded to five digits where UNB and UNZ are
             // written; transferNumber is padded to three digits for the order record file name and
             // field.
-            return new NumberBill { runningNumber = number.ToString() ?? "", transferNumber = (number.ToString() ?? "").PadLeft(3, '0') };
+            return new NumberBill { runningNumber = number.ToString(), transferNumber = number.ToString().PadLeft(3, '0') };
         }
 
         /** Exceptions **/
@@ -880,7 +880,7 @@ namespace mivovel
 
         private void writeErrorFile(string errorMSG)
         {
-            DateTime now = System.DateTime.Now;
+            DateTime now = DateTime.Now;
 
             string logTime = now.ToString("dd-MM-yyyy") + "_" + now.ToString("HHmm");
             string fileName = "Log_DTA_" + logTime + ".txt";
@@ -910,12 +910,12 @@ namespace mivovel
             sb.Append("IK des Leistungserbringers:                 " + data.ik + Environment.NewLine);
 
             string betriebsstaettennummer = "";
-            foreach (var versicherung in data.verordungList)
+            foreach (var verordnung in data.verordnungList)
             {
                 // The first prescription with a set site number is used for the whole sheet.
-                if (versicherung.betriebsstaettennummer != null)
+                if (verordnung.betriebsstaettennummer != null)
                 {
-                    betriebsstaettennummer = versicherung.betriebsstaettennummer;
+                    betriebsstaettennummer = verordnung.betriebsstaettennummer;
                     break;
                 }
             }
@@ -923,37 +923,37 @@ namespace mivovel
             sb.Append("Artznummer:                                 333333300" + Environment.NewLine); //always 333333300
             sb.Append(Environment.NewLine);
 
-            foreach (var pa in data.verordungList)
+            foreach (var verordnung in data.verordnungList)
             {
                 sb.Append("--------------------------------------------" + Environment.NewLine);
                 sb.Append(Environment.NewLine);
 
                
-                sb.Append("Name, Vorname:                   " + pa.nachname + ", " + pa.vorname + Environment.NewLine);
-                sb.Append("Geburtsdatum:                    " + ParseBelegDate(pa.geburtsdatum) + Environment.NewLine);
-                sb.Append("Straße:                          " + pa.strasseNr + Environment.NewLine);
-                sb.Append("Wohnort:                         " + pa.plz + " " + pa.wohnort + Environment.NewLine);
-                sb.Append("Länderkennzeichen:               " + pa.laenderkennzeichen + Environment.NewLine);
+                sb.Append("Name, Vorname:                   " + verordnung.nachname + ", " + verordnung.vorname + Environment.NewLine);
+                sb.Append("Geburtsdatum:                    " + ParseBelegDate(verordnung.geburtsdatum) + Environment.NewLine);
+                sb.Append("Straße:                          " + verordnung.strasseNr + Environment.NewLine);
+                sb.Append("Wohnort:                         " + verordnung.plz + " " + verordnung.wohnort + Environment.NewLine);
+                sb.Append("Länderkennzeichen:               " + verordnung.laenderkennzeichen + Environment.NewLine);
                 sb.Append(Environment.NewLine);
-                sb.Append("Versichertennummer:              " + pa.versichertenNummer + Environment.NewLine);
-                sb.Append("Versichertenstatus:              " + pa.versichertenStatus + Environment.NewLine);
+                sb.Append("Versichertennummer:              " + verordnung.versichertenNummer + Environment.NewLine);
+                sb.Append("Versichertenstatus:              " + verordnung.versichertenStatus + Environment.NewLine);
                 sb.Append(Environment.NewLine);
-                sb.Append("Tag der Verordnung der Leistung: " + ParseBelegDate(pa.createdDate) + Environment.NewLine);
-                sb.Append("Beginn der Verordnung:           " + ParseBelegDate(pa.startDate) + Environment.NewLine);
-                sb.Append("Ende der Verordnung:             " + ParseBelegDate(pa.endDate) + Environment.NewLine);
+                sb.Append("Tag der Verordnung der Leistung: " + ParseBelegDate(verordnung.createdDate) + Environment.NewLine);
+                sb.Append("Beginn der Verordnung:           " + ParseBelegDate(verordnung.startDate) + Environment.NewLine);
+                sb.Append("Ende der Verordnung:             " + ParseBelegDate(verordnung.endDate) + Environment.NewLine);
                 sb.Append(Environment.NewLine);
-                sb.Append("Genehmigungskennzeichen:         " + pa.approved_nr + Environment.NewLine);
-                sb.Append("Datum der Genehmigung:           " + ParseBelegDate(pa.approved_date) + Environment.NewLine);
-                sb.Append("Beginn der Leistungserbringung:  " + ParseBelegDate(pa.beginnLeistung) + Environment.NewLine);
+                sb.Append("Genehmigungskennzeichen:         " + verordnung.approved_nr + Environment.NewLine);
+                sb.Append("Datum der Genehmigung:           " + ParseBelegDate(verordnung.approved_date) + Environment.NewLine);
+                sb.Append("Beginn der Leistungserbringung:  " + ParseBelegDate(verordnung.beginnLeistung) + Environment.NewLine);
                 sb.Append(Environment.NewLine);
-                sb.Append("Interne Rechnungsnummer:         " + pa.verordnungsISPCRechnungsnummer + Environment.NewLine);
+                sb.Append("Interne Rechnungsnummer:         " + verordnung.verordnungsISPCRechnungsnummer + Environment.NewLine);
                 sb.Append(Environment.NewLine);
  
  
  
-                foreach (var val in pa.leistungenList)
+                foreach (var leistung in verordnung.leistungenList)
                 {
-                    foreach (var pos in val.positionenList)
+                    foreach (var pos in leistung.positionenList)
                     {
                         sb.Append("--- Leistung ---" + Environment.NewLine);
                         sb.Append(Environment.NewLine);
@@ -989,8 +989,8 @@ namespace mivovel
                         }
 
                         sb.Append("Datum:               " + ParseBelegDate(pos.datum) + Environment.NewLine);
-                        sb.Append("Beginn:              " + FormatTime(pos.uhrzeit.ToString() ?? "") + Environment.NewLine);
-                        sb.Append("Ende:                " + FormatTime(pos.uhrzeitBis.ToString() ?? "") + Environment.NewLine);
+                        sb.Append("Beginn:              " + FormatTime(pos.uhrzeit.ToString()) + Environment.NewLine);
+                        sb.Append("Ende:                " + FormatTime(pos.uhrzeitBis.ToString()) + Environment.NewLine);
                         sb.Append("Einzelbetrag:        " + betrag + "€" + Environment.NewLine);
                         sb.Append(Environment.NewLine);
                     }
@@ -1047,15 +1047,15 @@ namespace mivovel
 
             paragraphRight.AddText(string.Join(Environment.NewLine, lines));
 
-            var tableRow1 = table.AddRow();
-            tableRow1.Height = "4cm";
-            tableRow1.HeightRule = RowHeightRule.AtLeast;
+            var kasseRow = table.AddRow();
+            kasseRow.Height = "4cm";
+            kasseRow.HeightRule = RowHeightRule.AtLeast;
 
-            var cell1 = tableRow1.Cells[0];
-            cell1.MergeRight = 1;
+            var kasseCell = kasseRow.Cells[0];
+            kasseCell.MergeRight = 1;
 
-            Paragraph paragraphRight1 = cell1.AddParagraph();
-            paragraphRight1.AddText(nameVersicherung);
+            Paragraph kasseParagraph = kasseCell.AddParagraph();
+            kasseParagraph.AddText(nameVersicherung);
 
             // Kurzinfo
             table = section.AddTable();      
@@ -1123,14 +1123,14 @@ namespace mivovel
             tableRow.Cells[2].AddParagraph("Anzahl");
             tableRow.Format.Font.Bold = true;
 
-            foreach (var val in data.verordungList)
+            foreach (var verordnung in data.verordnungList)
             {
                 tableRow = table.AddRow();
-                tableRow.Cells[0].AddParagraph(val.nachname + ", " + val.vorname);
-                tableRow.Cells[1].AddParagraph(val.verordnungsISPCRechnungsnummer);
+                tableRow.Cells[0].AddParagraph(verordnung.nachname + ", " + verordnung.vorname);
+                tableRow.Cells[1].AddParagraph(verordnung.verordnungsISPCRechnungsnummer);
                 // Each row shows amount, while the total below is the sum of overallAmount from
                 // createBill, so rows and total only agree when both fields match.
-                tableRow.Cells[2].AddParagraph(val.amount.ToString()+"€");
+                tableRow.Cells[2].AddParagraph(verordnung.amount.ToString()+"€");
             }
 
             tableRow = table.AddRow();

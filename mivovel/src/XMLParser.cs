@@ -103,7 +103,7 @@ namespace mivovel
                     }
                     verordnung.leistungenList.Add(leistung);
                 }
-                data.verordungList.Add(verordnung);
+                data.verordnungList.Add(verordnung);
             }
             Log.Info(TAG, invoices.Count + " invoices");
             return data;
