@@ -56,7 +56,7 @@ namespace GDT_Service
         //#########################################################
         private const string TAG_PATIENT = "patient";
         private const string TAG_RANGE = "range";
-        private const string TAG_SORCES = "scores";
+        private const string TAG_SCORES = "scores";
         private const string TAG_SCORE = "score";
         private const string TAG_SURVEY = "survey";
         private const string TAG_HEALTH_INSURANCE = "health_insurance";
@@ -265,7 +265,7 @@ namespace GDT_Service
             int length = 9 + value.Length;
             // A value longer than 990 characters makes the count exceed three digits and the line
             // prefix grows accordingly.
-            builder.Append((length.ToString() ?? "").PadLeft(3, '0') + field + value);
+            builder.Append(length.ToString().PadLeft(3, '0') + field + value);
             builder.Append("\r\n");
             return length;
 
@@ -303,20 +303,20 @@ namespace GDT_Service
                 var dokum = survey.GetDocumentions();
                 // The first documentation line of a survey goes out as 6227 and every later one as
                 // 6228.
-                bool isEssay = true;
+                bool isFirst = true;
                 int i = 0;
                 foreach (string d in dokum)
                 {
-                    if (isEssay)
+                    if (isFirst)
                     {
                         length += AppendGDTLine(builderSurveyData, n6227, d);
-                        isEssay = false;
+                        isFirst = false;
                     }
                     else
                     {
                         var add = "";
                         // Index 1 is the "Projekt: ..." line added second in
-                        // GetPatientScorcesResponse. It gets the survey day appended as "
+                        // GetPatientScoresResponse. It gets the survey day appended as "
                         // (dd.MM.yyyy)". If the day is not in ddMMyyyy form, nothing is appended.
                         if (i == 1)
                         {
@@ -342,7 +342,7 @@ namespace GDT_Service
             length += 27;
             string endOfGDT = "01380" + "006" + "310" + "\r\n";
             // The total is padded to five digits, so the record length must stay below 100000.
-            string startOfGDT = "014" + "810" + "0" + (length.ToString() ?? "").PadLeft(5, '0') + "\r\n";
+            string startOfGDT = "014" + "810" + "0" + length.ToString().PadLeft(5, '0') + "\r\n";
             // The order is the 13-character line, then the length line, then the body. The 27
             // added above depends on exactly these two lines.
             return endOfGDT + startOfGDT + builderSurveyData.ToString();
@@ -353,10 +353,10 @@ namespace GDT_Service
         /// or scores element throws a NullReferenceException here, because this method catches
         /// nothing at that level.
         /// </summary>
-        public void GetPatientScorcesResponse(GdtSurveyData surveyData, XmlDocument doc)
+        public void GetPatientScoresResponse(GdtSurveyData surveyData, XmlDocument doc)
         {
 
-            XmlNodeList nodeSurveys = doc.DocumentElement.SelectSingleNode(TAG_RESPONSE).SelectSingleNode(TAG_SORCES).SelectNodes(TAG_SURVEY);
+            XmlNodeList nodeSurveys = doc.DocumentElement.SelectSingleNode(TAG_RESPONSE).SelectSingleNode(TAG_SCORES).SelectNodes(TAG_SURVEY);
             foreach (XmlNode node in nodeSurveys)
             {
                 GdtSurvey survey = new GdtSurvey();
@@ -437,7 +437,7 @@ namespace GDT_Service
                 doc.LoadXml(xml);
                 try
                 {
-                    string method = doc.DocumentElement.SelectSingleNode(TAG_METHODE).InnerText.ToString();
+                    string method = doc.DocumentElement.SelectSingleNode(TAG_METHODE).InnerText;
                     if (method.Equals(METHOD_UPDATE_PATIENT))
                     {
 
@@ -490,8 +490,8 @@ namespace GDT_Service
                 doc.InsertBefore(xmldecl, root);
 
                 //(2) string.Empty makes cleaner code
-                XmlElement element1 = doc.CreateElement(string.Empty, TAG_ROOT, string.Empty);
-                doc.AppendChild(element1);
+                XmlElement rootElement = doc.CreateElement(string.Empty, TAG_ROOT, string.Empty);
+                doc.AppendChild(rootElement);
 
                 XmlElement authElement = doc.CreateElement(string.Empty, TAG_AUTH, string.Empty);
                 // The same time string goes into the attribute and into the hash, so the receiver
@@ -503,15 +503,15 @@ namespace GDT_Service
                 authElement.AppendChild(CreateXMLNode(doc, AUTH_LICENCE, License));
                 authElement.AppendChild(CreateXMLNode(doc, AUTH_HASH, encryptPassword(Device, License, Hash, time)));
 
-                element1.AppendChild(authElement);
+                rootElement.AppendChild(authElement);
 
-                element1.AppendChild(CreateXMLNode(doc, TAG_METHODE, METHOD_CHECK_PATIENT));
+                rootElement.AppendChild(CreateXMLNode(doc, TAG_METHODE, METHOD_CHECK_PATIENT));
 
                 XmlElement payloadElement = doc.CreateElement(string.Empty, TAG_PAYLOAD, string.Empty);
-                XmlElement partientElement = doc.CreateElement(string.Empty, TAG_PATIENT, string.Empty);
+                XmlElement patientElement = doc.CreateElement(string.Empty, TAG_PATIENT, string.Empty);
 
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_FIRST_NAME, surveyData.patientFirstname));
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_LAST_NAME, surveyData.patientName));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_FIRST_NAME, surveyData.patientFirstname));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_LAST_NAME, surveyData.patientName));
                 var birthday = "";
                 // The birthday is tried as yyyyMMdd first, then as ddMMyyyy, and sent as
                 // dd.MM.yyyy. A value matching neither is sent as an empty dob. An 8-digit value
@@ -535,12 +535,12 @@ namespace GDT_Service
 
                     }
                 }
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_BIRTHDAY, birthday));
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_EPID, surveyData.epid));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_BIRTHDAY, birthday));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_EPID, surveyData.epid));
 
-                payloadElement.AppendChild(partientElement);
+                payloadElement.AppendChild(patientElement);
 
-                element1.AppendChild(payloadElement);
+                rootElement.AppendChild(payloadElement);
                 return doc.OuterXml;
             }
             catch
@@ -570,8 +570,8 @@ namespace GDT_Service
                 doc.InsertBefore(xmldecl, root);
 
                 //(2) string.Empty makes cleaner code
-                XmlElement element1 = doc.CreateElement(string.Empty, TAG_ROOT, string.Empty);
-                doc.AppendChild(element1);
+                XmlElement rootElement = doc.CreateElement(string.Empty, TAG_ROOT, string.Empty);
+                doc.AppendChild(rootElement);
 
                 XmlElement authElement = doc.CreateElement(string.Empty, TAG_AUTH, string.Empty);
                 DateTime theDateTime = DateTime.Now;
@@ -581,15 +581,15 @@ namespace GDT_Service
                 authElement.AppendChild(CreateXMLNode(doc, AUTH_LICENCE, License));
                 authElement.AppendChild(CreateXMLNode(doc, AUTH_HASH, encryptPassword(Device, License, Hash, time)));
 
-                element1.AppendChild(authElement);
+                rootElement.AppendChild(authElement);
 
-                element1.AppendChild(CreateXMLNode(doc, TAG_METHODE, METHOD_PATIENT_DATA));
+                rootElement.AppendChild(CreateXMLNode(doc, TAG_METHODE, METHOD_PATIENT_DATA));
 
                 XmlElement payloadElement = doc.CreateElement(string.Empty, TAG_PAYLOAD, string.Empty);
-                XmlElement partientElement = doc.CreateElement(string.Empty, TAG_PATIENT, string.Empty);
+                XmlElement patientElement = doc.CreateElement(string.Empty, TAG_PATIENT, string.Empty);
 
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_FIRST_NAME, surveyData.patientFirstname));
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_LAST_NAME, surveyData.patientName));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_FIRST_NAME, surveyData.patientFirstname));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_LAST_NAME, surveyData.patientName));
                 var birthday = "";
                 try
                 {
@@ -610,10 +610,10 @@ namespace GDT_Service
 
                     }
                 }
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_BIRTHDAY, birthday));
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_EPID, surveyData.epid));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_BIRTHDAY, birthday));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_EPID, surveyData.epid));
 
-                payloadElement.AppendChild(partientElement);
+                payloadElement.AppendChild(patientElement);
 
                 XmlElement rangeElement = doc.CreateElement(string.Empty, TAG_RANGE, string.Empty);
                 // since and endTime are used only when longer than 2 characters. Otherwise the
@@ -624,8 +624,8 @@ namespace GDT_Service
                 {
                     start = surveyData.since;
                 }
-                DateTime theDateTime2 = DateTime.Now;
-                string end = theDateTime2.ToString("dd.MM.yyyy");
+                DateTime today = DateTime.Now;
+                string end = today.ToString("dd.MM.yyyy");
                 if (surveyData.endTime != null && surveyData.endTime.Length > 2)
                 {
                     end = surveyData.endTime;
@@ -633,7 +633,7 @@ namespace GDT_Service
                 rangeElement.AppendChild(CreateXMLNode(doc, RANGE_START, start));
                 rangeElement.AppendChild(CreateXMLNode(doc, RANGE_END, end));
                 payloadElement.AppendChild(rangeElement);
-                element1.AppendChild(payloadElement);
+                rootElement.AppendChild(payloadElement);
                 return doc.OuterXml;
             }
             catch
@@ -664,8 +664,8 @@ namespace GDT_Service
                 doc.InsertBefore(xmldecl, root);
 
                 //(2) string.Empty makes cleaner code
-                XmlElement element1 = doc.CreateElement(string.Empty, TAG_ROOT, string.Empty);
-                doc.AppendChild(element1);
+                XmlElement rootElement = doc.CreateElement(string.Empty, TAG_ROOT, string.Empty);
+                doc.AppendChild(rootElement);
 
                 XmlElement authElement = doc.CreateElement(string.Empty, TAG_AUTH, string.Empty);
                 DateTime theDateTime = DateTime.Now;
@@ -675,15 +675,15 @@ namespace GDT_Service
                 authElement.AppendChild(CreateXMLNode(doc, AUTH_LICENCE, License));
                 authElement.AppendChild(CreateXMLNode(doc, AUTH_HASH, encryptPassword(Device, License, Hash, time)));
 
-                element1.AppendChild(authElement);
+                rootElement.AppendChild(authElement);
 
-                element1.AppendChild(CreateXMLNode(doc, TAG_METHODE, METHOD_UPDATE_PATIENT));
+                rootElement.AppendChild(CreateXMLNode(doc, TAG_METHODE, METHOD_UPDATE_PATIENT));
 
                 XmlElement payloadElement = doc.CreateElement(string.Empty, TAG_PAYLOAD, string.Empty);
-                XmlElement partientElement = doc.CreateElement(string.Empty, TAG_PATIENT, string.Empty);
+                XmlElement patientElement = doc.CreateElement(string.Empty, TAG_PATIENT, string.Empty);
 
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_FIRST_NAME, surveyData.patientFirstname));
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_LAST_NAME, surveyData.patientName));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_FIRST_NAME, surveyData.patientFirstname));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_LAST_NAME, surveyData.patientName));
                 var birthday = "";
                 try
                 {
@@ -704,45 +704,45 @@ namespace GDT_Service
 
                     }
                 }
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_BIRTHDAY, birthday));
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_EPID, surveyData.epid));
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_HEIGHT, surveyData.height));
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_WEIGHT, surveyData.weight));
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_SEX, surveyData.sex));
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_MOTHER_TONGUE, surveyData.motherTongue));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_BIRTHDAY, birthday));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_EPID, surveyData.epid));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_HEIGHT, surveyData.height));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_WEIGHT, surveyData.weight));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_SEX, surveyData.sex));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_MOTHER_TONGUE, surveyData.motherTongue));
                 // email is the only optional element: it is left out entirely when empty, whereas
                 // all other fields are sent even if empty.
                 if (!string.IsNullOrEmpty(surveyData.email))
                 {
-                    partientElement.AppendChild(CreateXMLNode(doc, PAT_EMAIL, surveyData.email));
+                    patientElement.AppendChild(CreateXMLNode(doc, PAT_EMAIL, surveyData.email));
                 }
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_STREET, surveyData.street));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_STREET, surveyData.street));
                 var zip = "";
                 var city = "";
                 try
                 {
-                    string residance = surveyData.residence;
+                    string residence = surveyData.residence;
                     // The first 6 characters of residence are taken as zip and the rest as city.
                     // For example, "12345 Town" gives "12345" and "Town" after Trim. A residence
                     // shorter than 6 characters throws here, and both zip and city are then sent
                     // empty.
-                    zip = residance.Substring(0, 6);
-                    city = residance.Substring(6);
+                    zip = residence.Substring(0, 6);
+                    city = residence.Substring(6);
                 }
                 catch
                 {
 
                 }
 
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_ZIP, zip.Trim()));
-                partientElement.AppendChild(CreateXMLNode(doc, PAT_CITY, city.Trim()));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_ZIP, zip.Trim()));
+                patientElement.AppendChild(CreateXMLNode(doc, PAT_CITY, city.Trim()));
 
                 XmlElement healthElement = doc.CreateElement(string.Empty, TAG_HEALTH_INSURANCE, string.Empty);
                 healthElement.AppendChild(CreateXMLNode(doc, HEALTH_NAME, surveyData.insuranceName));
                 healthElement.AppendChild(CreateXMLNode(doc, HEALTH_STATUS, surveyData.insuranceStatus));
                 healthElement.AppendChild(CreateXMLNode(doc, HEALTH_NUMBER, surveyData.insuranceNumber));
                 healthElement.AppendChild(CreateXMLNode(doc, HEALTH_IK, surveyData.insuranceIk));
-                partientElement.AppendChild(healthElement);
+                patientElement.AppendChild(healthElement);
 
                 // The diagnoses element is written only when at least one diagnosis exists. Each
                 // entry is sent with type "HD" and an empty description.
@@ -758,12 +758,12 @@ namespace GDT_Service
                         diaElement.AppendChild(CreateXMLNode(doc, DIA_DESC, ""));
                         diasElement.AppendChild(diaElement);
                     }
-                    partientElement.AppendChild(diasElement);
+                    patientElement.AppendChild(diasElement);
                 }
 
-                payloadElement.AppendChild(partientElement);
+                payloadElement.AppendChild(patientElement);
 
-                element1.AppendChild(payloadElement);
+                rootElement.AppendChild(payloadElement);
                 return doc.OuterXml;
             }
             catch
@@ -858,7 +858,7 @@ namespace GDT_Service
             }
             try
             {
-                return node.SelectSingleNode(nodeName).InnerText.ToString();
+                return node.SelectSingleNode(nodeName).InnerText;
 
             }
             catch

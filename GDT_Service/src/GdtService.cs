@@ -156,7 +156,7 @@ namespace GDT_Service
 
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(Post(server, parser.GetPatientScoresSend(surveyData)));
-                parser.GetPatientScorcesResponse(surveyData, doc);
+                parser.GetPatientScoresResponse(surveyData, doc);
 
                 msg = parser.CheckSurveyDataWithSurveyList(surveyData);
                 if (msg.Length > 0)
