@@ -95,21 +95,21 @@ namespace Migrate
             }
 
 
-            ManagementObjectSearcher s = new ManagementObjectSearcher(
+            ManagementObjectSearcher ownerSearcher = new ManagementObjectSearcher(
                     string.Format("select * from Win32_Process where ProcessId = {0}", proc.Id));
 
-            ManagementObjectCollection c = s.Get();
-            var e2 = c.GetEnumerator();
+            ManagementObjectCollection ownerResults = ownerSearcher.Get();
+            var ownerEnumerator = ownerResults.GetEnumerator();
 
-            e2.MoveNext();
+            ownerEnumerator.MoveNext();
 
             // get the owner
-            var args2 = new string[] { string.Empty, };
-            ManagementObject mbo = (ManagementObject)e2.Current;
+            var ownerArgs = new string[] { string.Empty, };
+            ManagementObject ownerProcess = (ManagementObject)ownerEnumerator.Current;
             // WMI writes the SID into the first slot of the argument array, which is read back
             // below.
-            mbo.InvokeMethod("GetOwnerSid", args2);
-            var owner = args2[0];
+            ownerProcess.InvokeMethod("GetOwnerSid", ownerArgs);
+            var owner = ownerArgs[0];
 
             if (string.IsNullOrEmpty(owner))
             {
@@ -176,20 +176,20 @@ namespace Migrate
 
             // The per-user settings folder names contain a hash, so every user.config under the
             // company folder is searched.
-            var fileParths = Directory.GetFiles(rootPath, "user.config", SearchOption.AllDirectories);
+            var configPaths = Directory.GetFiles(rootPath, "user.config", SearchOption.AllDirectories);
 
-            if (fileParths.Length == 0)
+            if (configPaths.Length == 0)
             {
                 return;
             }
 
             string filePath = null;
 
-            foreach (var fileParth in fileParths)
+            foreach (var configPath in configPaths)
             {
-                if (Regex.IsMatch(fileParth, @"torvaTix_Terminal\.exe.*\\1\.0\.0\.0\\user.config$"))
+                if (Regex.IsMatch(configPath, @"torvaTix_Terminal\.exe.*\\1\.0\.0\.0\\user.config$"))
                 {
-                    filePath = fileParth;
+                    filePath = configPath;
                     break;
                 }
             }
@@ -292,14 +292,14 @@ namespace Migrate
                 {
                     cmd.CommandText = "select * from gdt_table";
 
-                    var r = cmd.ExecuteReader();
+                    var reader = cmd.ExecuteReader();
 
-                    while (r.Read())
+                    while (reader.Read())
                     {
                         // A NULL column reads as "", so it fails only its own row's checks below.
-                        string epid = Convert.ToString(r["epid"]);
-                        string firstName = Convert.ToString(r["firstname"]);
-                        string lastName = Convert.ToString(r["lastname"]);
+                        string epid = Convert.ToString(reader["epid"]);
+                        string firstName = Convert.ToString(reader["firstname"]);
+                        string lastName = Convert.ToString(reader["lastname"]);
 
                         // Rows missing an id or either name are skipped.
                         if (string.IsNullOrEmpty(epid) || string.IsNullOrEmpty(firstName) || string.IsNullOrEmpty(lastName))
@@ -307,8 +307,8 @@ namespace Migrate
                             continue;
                         }
 
-                        var sinceText = Convert.ToString(r["since"]);
-                        var endText = Convert.ToString(r["end"]);
+                        var sinceText = Convert.ToString(reader["since"]);
+                        var endText = Convert.ToString(reader["end"]);
 
                         DateTime? since = ParseDate(sinceText);
                         DateTime? end = ParseDate(endText);
@@ -320,8 +320,8 @@ namespace Migrate
                             continue;
                         }
 
-                        var sinceCheatText = Convert.ToString(r["since_cheat"]);
-                        var endCheatText = Convert.ToString(r["end_cheat"]);
+                        var sinceCheatText = Convert.ToString(reader["since_cheat"]);
+                        var endCheatText = Convert.ToString(reader["end_cheat"]);
 
                         DateTime? sinceCheat = ParseDate(sinceCheatText);
                         DateTime? endCheat = ParseDate(endCheatText);
@@ -334,7 +334,7 @@ namespace Migrate
                             endCheat = null;
                         }
 
-                        var p = new Terminal.Core.Gdt.Patient()
+                        var patient = new Terminal.Core.Gdt.Patient()
                         {
                             Epid = epid,
                             FirstName = firstName,
@@ -345,10 +345,10 @@ namespace Migrate
                             EndCheat = endCheat
                         };
 
-                        p.Save();
+                        patient.Save();
                     }
 
-                    r.Close();
+                    reader.Close();
                 }
                 cnn.Close();
             }
@@ -361,13 +361,13 @@ namespace Migrate
                 return null;
             }
 
-            DateTime d;
+            DateTime date;
 
             // Only day.month.year with two-digit day and month is accepted, e.g. "05.03.2016";
             // "5.3.2016" yields null.
-            if (DateTime.TryParseExact(text, "dd.MM.yyyy", null, System.Globalization.DateTimeStyles.None, out d))
+            if (DateTime.TryParseExact(text, "dd.MM.yyyy", null, System.Globalization.DateTimeStyles.None, out date))
             {
-                return d;
+                return date;
             }
             else
             {
@@ -407,18 +407,18 @@ namespace Migrate
                 var tokens = line.Split(':');
 
                 var ik = tokens[0];
-                var no = -1;
+                var number = -1;
 
                 // The pattern guarantees a parsable value, so the failure default is not reached
                 // in practice.
-                Int32.TryParse(tokens[1], out no);
+                Int32.TryParse(tokens[1], out number);
 
                 // Clamps negatives to -1, so "123456789:-5" is stored as -1.
-                no = Math.Max(no, -1);
+                number = Math.Max(number, -1);
 
-                var r = new Terminal.Core.Dta.Running() { Institution = ik, CurrentNumber = no };
+                var running = new Terminal.Core.Dta.Running() { Institution = ik, CurrentNumber = number };
 
-                r.Save();
+                running.Save();
             }
         }
     }
