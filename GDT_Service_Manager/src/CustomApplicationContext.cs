@@ -120,8 +120,8 @@ namespace GDT_Service_Manager
             // NotifyIcon only opens its menu on right click; the non-public ShowContextMenu method
             // is invoked so a left click also opens it at the cursor. GetMethod returns null if
             // that member is absent.
-            var mi = typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic);
-            mi.Invoke(this.notifyIcon, null);
+            var showContextMenu = typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic);
+            showContextMenu.Invoke(this.notifyIcon, null);
         }
 
         private void NotifyIcon_DoubleClick(object sender, EventArgs e)
