@@ -128,7 +128,7 @@ namespace Terminal.Core.Gdt
                 return null;
             // Uses the same pattern as DATE_FORMAT so that written dates read back through
             // ParseExact.
-            return ((DateTime)date).ToString("dd.MM.yyyy");
+            return ((DateTime)date).ToString(DATE_FORMAT);
         }
     }
 }
