@@ -272,9 +272,8 @@ namespace mivovel
                 List<string> endList = new List<string>();
                 List<BdtValue> bdtValueList = new List<BdtValue>();
 
-                string tempString = "Zeit: ";
                 DateTime currentDateTime = DateTime.Now;
-                LogData(tempString + currentDateTime.ToString("dd.MM.yyyy HH:mm:ss"), TYP_COMMENT);
+                LogData("Zeit: " + currentDateTime.ToString("dd.MM.yyyy HH:mm:ss"), TYP_COMMENT);
 
 
                 //1. Satz: Datenträgerheader

@@ -75,10 +75,10 @@ namespace mivovel
             cmdOne = new DakotaCommand(this);
             cmdOne.StartCommand(DakotaCommand.ASSISTENT_LE, "-start:10", DakotaCommand.CMD_RUN_DAKOTA);
         }
-        public void MakeStammdatenUpdateX(int s)
+        public void MakeStammdatenUpdateX(int start)
         {
             cmdOne = new DakotaCommand(this);
-            cmdOne.StartCommand(DakotaCommand.ASSISTENT_LE, "-start:" + s, DakotaCommand.CMD_RUN_DAKOTA);
+            cmdOne.StartCommand(DakotaCommand.ASSISTENT_LE, "-start:" + start, DakotaCommand.CMD_RUN_DAKOTA);
         }
         public void SetVersandArt()
         {
