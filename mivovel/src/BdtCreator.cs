@@ -433,8 +433,8 @@ namespace mivovel
                     {
                         // Every row starts with its 3-digit length; a row that cannot be parsed is
                         // simply left out of the sum.
-                        string c = bodyRow.Substring(0, 3);
-                        generalCount = generalCount + Int32.Parse(c);
+                        string lengthText = bodyRow.Substring(0, 3);
+                        generalCount = generalCount + Int32.Parse(lengthText);
                     }
                     catch { }
                 }

@@ -486,7 +486,6 @@ namespace mivovel
 
                         if (response[lenRes - 2] == 0x90 && response[lenRes - 1] == 0x00)
                         {
-                            string ascii = Encoding.ASCII.GetString(response);
                             for (int d = 0; d < lenRes; d++)
                             {
                                 // Takes the first 0x91 byte as a tag, followed by a one-byte
